@@ -1,0 +1,7 @@
+namespace VRSketch4
+{
+  public interface IBoundedSizeQueueMeasurable
+  {
+    long SizeEstimate { get;  }
+  }
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace Oculus.Platform
+{
+    public interface IMicrophone
+    {
+        void Start();
+        void Stop();
+
+        float[] Update();
+    }
+}

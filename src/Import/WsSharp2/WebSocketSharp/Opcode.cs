@@ -1,0 +1,9 @@
+namespace WebSocketSharp
+{
+  public enum Opcode
+  {
+    Text   = 0,
+    Binary = 1,
+  }
+
+}
