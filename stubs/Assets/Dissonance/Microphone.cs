@@ -1,0 +1,12 @@
+// Plain stand-in for Dissonance's microphone capture: the clip it records from, shared with the microphone settings page.
+using UnityEngine;
+
+namespace Dissonance.Audio.Capture
+{
+    public static class Microphone
+    {
+        // set when the capture changes device or clip; the stand-in captures nothing, so no clip
+        public static bool any_change;
+        public static AudioClip recordingClip;
+    }
+}

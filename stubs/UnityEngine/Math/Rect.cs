@@ -1,0 +1,11 @@
+// Plain stand-in for the Unity engine: Rect.
+namespace UnityEngine
+{
+    public struct Rect
+    {
+        public float x, y, width, height;
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Vector2 size => new Vector2(width, height);
+        public bool Contains(Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
+    }
+}
