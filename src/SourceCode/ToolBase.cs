@@ -276,7 +276,7 @@ namespace VRSketch4
         }
 
         public static void OverlayEdge(Vector3d p1d, Vector3d p2d,
-                                       Material mat, float thickness,
+                                       Material mat = null, float thickness = 0f,
                                        bool use_uv=false, bool for_removal=false)
         {
             Vector3 p1 = (Vector3)p1d;
@@ -2527,13 +2527,13 @@ namespace VRSketch4
             ip.MaterializeNewInputPoint(idle_ctrl, closest);
         }
 
-        protected static void AlignmentHapticFeedback(Selection.Select closest, Controller haptic_ctrl, bool hovering,
+        protected static void AlignmentHapticFeedback(Selection.Select closest, Controller haptic_ctrl, bool hovering = true,
                                                       int extra_alignment = 0, InputPoint base_ip = null)
         {
             AlignmentHapticFeedback(closest.GetSubspace(), haptic_ctrl, hovering, extra_alignment, base_ip);
         }
 
-        protected static void AlignmentHapticFeedback(AffineSubspace subspace, Controller haptic_ctrl, bool hovering,
+        protected static void AlignmentHapticFeedback(AffineSubspace subspace, Controller haptic_ctrl, bool hovering = true,
                                                       int extra_alignment = 0, InputPoint base_ip = null)
         {
             var hf = haptic_ctrl.GetAdditionalData(ref haptic_feedback);
@@ -2545,7 +2545,7 @@ namespace VRSketch4
             hf.extra_alignment = extra_alignment;
         }
 
-        protected static void SendHapticPulse(Controller ctrl, bool hovering)
+        protected static void SendHapticPulse(Controller ctrl, bool hovering = false)
         {
             var hf = ctrl.GetAdditionalData(ref haptic_feedback);
             Time now = BaroqueUI.Timed.time;
@@ -2558,7 +2558,7 @@ namespace VRSketch4
 
         protected static void CustomHintAndInputPoint(Controller ctrl,
                                                       Selection.Select closest,
-                                                      string hint,
+                                                      string hint = null,
                                                       InputPoint ip = null)
         {
             var ipc = ctrl.GetAdditionalData(ref input_point_candidates);

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Events;
 
 using BaroqueUI;
-using Selection;
+using static VRSketch4.Selection;
 using VRSketch4.AffineSpace;
 
 namespace VRSketch4

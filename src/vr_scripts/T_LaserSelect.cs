@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.Events;
 
 using BaroqueUI;
-using Selection;
+using static VRSketch4.Selection;
 
 
 namespace VRSketch4

@@ -1,5 +1,5 @@
 using BaroqueUI;
-using BaroqueUI.Timed;
+using static BaroqueUI.Timed;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -142,7 +142,7 @@ namespace VRSketch4
                 consoleViewer.gameObject.SetActive(any_editing_tool);
 
             if (any_editing_tool)
-                T_Animation.DeactivateAnimations(physical: true, all: false);
+                T_Animation.DeactivateAnimations(reset_animation_finder: true, model_was_updated: false);
         }
 
         int FindDefaultTool()
@@ -407,7 +407,7 @@ namespace VRSketch4
         public void ModelWasUpdated(bool orient_anim_only = false)
         {
             if (!orient_anim_only)
-                T_Animation.DeactivateAnimations(physical: true, all: true);
+                T_Animation.DeactivateAnimations(reset_animation_finder: true, model_was_updated: true);
             T_Scale.DeactivateLocalSelection();
         }
 

@@ -5,6 +5,7 @@ using UnityEngine;
 
 using BaroqueUI;
 using VRSketch4;
+using AffineSpace = VRSketch4.AffineSpace;
 using BVH;
 
 using Color = UnityEngine.Color;

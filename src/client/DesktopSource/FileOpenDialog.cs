@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using BaroqueUI;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.Events;

@@ -483,7 +483,7 @@ namespace VRSketch4 {
 
                 /* Let the model disappear if needed, or otherwise if it is highly out of bounds.
                  */
-                if (!model.WarehouseAppearsOrDisappears(null, null, appear: false, disappear: true))
+                if (!model.WarehouseAppearsOrDisappears(null, null, appears: false))
                     model.WarehouseDisappearsIfHighlyOutOfBounds();
             }
         }
@@ -497,7 +497,7 @@ namespace VRSketch4 {
             Quaternion new_rotation = rot * model.transform.rotation;
 
             model.WarehouseAppearsOrDisappears(new_rotation, center,
-                                                 appear: true, disappear: false);
+                                                 appears: true);
         }
 
         void EnableLine(bool active)

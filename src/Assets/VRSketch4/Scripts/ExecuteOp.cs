@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using UnityEngine;
 using BaroqueUI;
-using BaroqueUI.Scene;
 using VRSketch4.AffineSpace;
 using System;
+using System.Linq;
 
 namespace VRSketch4 {
 

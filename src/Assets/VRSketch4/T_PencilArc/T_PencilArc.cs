@@ -74,7 +74,7 @@ namespace VRSketch4
             Selection.Select closest = FindClosest(ctrl);
             AutoAdjust(ref closest, new AdjustOpt { hovering = true, follow_ctrl = ctrl });
             CustomHintAndInputPoint(ctrl, closest, "arc" + closest.GetText(" from "));
-            FlashFlat(ctrl, closest);
+            FlashFlat(ctrl, closest, Selection.SELECTED_COLOR);
             closest.FlashSnatchIcon(hovering: true);
             OverlayPointer(closest.GetPoint(), GetRot(ctrl), pencilArcStart);
 
@@ -285,8 +285,7 @@ namespace VRSketch4
                     /* no need to draw in the scene, it's already a segment from
                      * arc_start to arc_end
                      */
-                    OverlayEdgeForAlignment(arc_end, arc_start, THICK_LINE,
-                                            extend_full: false, draw_disk: false);
+                    OverlayEdgeForAlignment(arc_end, arc_start, THICK_LINE);
                     arc_drawn = ArcDrawn.StraightSegment;
                 }
                 else
@@ -329,8 +328,7 @@ namespace VRSketch4
                         Material mat = snapped != 0 ? newArcTangentMat : newArcMat;
 
                         current_segments.Add(point);
-                        OverlayEdge(prev_point, point, mat, THICK_LINE,
-                                    extend_full: false, draw_disk: false);
+                        OverlayEdge(prev_point, point, mat, THICK_LINE);
                         prev_point = point;
                     }
                     if (snapped == 0)

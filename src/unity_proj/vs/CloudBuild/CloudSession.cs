@@ -168,7 +168,7 @@ namespace VRSketch4.Standalone
                 return;
             }
 
-            SceneLoader.Get<NetworkConn>().AcceptedCloudConnection(this, null, disable_sending_jsons: false);
+            SceneLoader.Get<NetworkConn>().AcceptedCloudConnection(this, null, early_message_mode: false);
             PopupDialogsContainer.CloseDialog<CloudModelDlg>();
 
             ChangeSessionState(SessionState.DirectCloud);

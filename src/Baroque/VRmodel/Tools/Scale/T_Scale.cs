@@ -106,7 +106,7 @@ namespace VRSketch4
             hover_box.box = picked;
             if (picked.x != NOSEL)
             {
-                if (old_box != picked) SendHapticPulse(ctrl, force: true);
+                if (old_box != picked) SendHapticPulse(ctrl, hovering: false);
                 return true;
             }
             return false;
@@ -380,7 +380,7 @@ namespace VRSketch4
                 picked_groups = all_ggeoms;
                 var shadow = ToolBase.TransferTemporarilyAllContent(all_ggeoms,
                                                                     groupsMoveMeshPrefab,
-                                                                    maxstaticvertices: 100000);
+                                                                    total_size_limit: 100000);
                 if (shadow != null)
                 {
                     groups_shadow = shadow;
@@ -568,9 +568,9 @@ namespace VRSketch4
                 else
                     hint = $"{scale_ratio.x} × {scale_ratio.z} × {scale_ratio.y}";
             }
-            OverlayTextHint(world_picked1, world_picked2, flip_align: false, text: hint,
-                            onlyOnSides: world_picked1,
-                            selectedIconChecked: false, flashSnatchIcon: false);
+            OverlayTextHint(world_picked1, world_picked2, highlighted: false, text: hint,
+                            pcenter: world_picked1,
+                            from_near_headset: false, darker: false);
 
             /* the other controller can pick one of the boxes to change which box is the
              * "fixed point".

@@ -335,7 +335,7 @@ namespace VRSketch4
             }
             else
                 foreach (var ggeom in ggeoms)
-                    OverlayFace(fdef, mat, mat2, on_front, matrix: ggeom.matrix);
+                    OverlayFace(fdef, mat, mat2, on_front, transform: ggeom.matrix);
         }
 
         void DrawOverlayOneGroup(Geometry.ReadAccess read_access, GroupGeometry ggeom, Material mat, Material mat2 = null)
@@ -629,7 +629,7 @@ namespace VRSketch4
                         extra_hint = string.Format("got '{0}'", srcmat.display_name);
                     }
                     else extra_hint = string.Format("sample material '{0}'", srcmat.display_name);
-                    OverlayFace(fdef, overlayMat, on_front: on_front);
+                    OverlayFace(fdef, overlayMat, sides: on_front);
                 }
                 else if (beyond_image)
                     extra_hint = "can't sample image, explode it first";

@@ -1,4 +1,4 @@
-using Model;
+using static VRSketch4.Model;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -181,7 +181,7 @@ namespace VRSketch4.Dialog
             groupsFrameToggle.isOn = GetOptionGroupsFrame();
             groupsFrameToggle.onValueChanged.AddListener(delegate (bool value) {
 
-                SceneLoader.Get<Model.Model>().frameAroundGroups = value;
+                SceneLoader.Get<Model>().frameAroundGroups = value;
                 SceneLoader.Get<StaticGroupFrames>().UpdateGroupFrames();
 
                 option_groups_frame = value;
@@ -251,7 +251,7 @@ namespace VRSketch4.Dialog
                 var ops = new List<object> {
                     new KShadowTime { time_t = time_t },
                 };
-                SceneLoader.Get<NetworkConn>().ExecuteOperations(ops, set_current: true);
+                SceneLoader.Get<NetworkConn>().ExecuteOperations(ops, report_errors: true);
             };
             shadowTimeSlider.onValueChanged.RemoveAllListeners();
             shadowDateSlider.onValueChanged.RemoveAllListeners();
@@ -346,7 +346,7 @@ namespace VRSketch4.Dialog
                     ShowBrightnessSlider(true);
                 }
                 option_fog = opt_fog;
-                SceneLoader.Get<Model.Model>().SetFogInfo();
+                SceneLoader.Get<Model>().SetFogInfo();
             };
             fogSilder.onValueChanged.RemoveAllListeners();
             fogSilder.value = option_fog == null ? 0f : option_fog.density;
@@ -378,17 +378,17 @@ namespace VRSketch4.Dialog
             option_use_time_date = false;
             UpdateOptions();
 
-            SceneLoader.Get<Model.Model>().TeleportOutOfWarehouseNow();
+            SceneLoader.Get<Model>().TeleportOutOfWarehouseNow();
 
             var tool = GetComponentInChildren<T_PickSunDirection>();
             tool.Setup(option_sun_direction_manual);
             PopupDialogCanvas.Deselect();
-            PickTool.ToolBase.StartUsingTool(tool, controller, false);
+            ToolBase.StartUsingTool(tool, controller, false);
         }
 
         public static void UpdateOptions()
         {
-            var model = SceneLoader.Get<Model.Model>();
+            var model = SceneLoader.Get<Model>();
             if (options_follows_sketchup)
             {
                 option_show_edges = !model.allowed_actions[7];
@@ -429,7 +429,7 @@ namespace VRSketch4.Dialog
         {
             SkyboxPicker.SetDefaultSkybox(index);
             SceneLoader.OneShotEvent(SkyboxPicker.SaveInRegistry);
-            SceneLoader.Get<Model.Model>().TeleportOutOfWarehouseNow();
+            SceneLoader.Get<Model>().TeleportOutOfWarehouseNow();
             SettingsDialog.RefreshPage<SettingsRendering>();
         }
 
@@ -438,7 +438,7 @@ namespace VRSketch4.Dialog
             var ops = new List<object> {
                 new KGetFile { name = "skybox:" + path, filename = path },
             };
-            SceneLoader.Get<NetworkConn>().ExecuteOperations(ops, set_current: true);
+            SceneLoader.Get<NetworkConn>().ExecuteOperations(ops, report_errors: true);
         }
 
         public static void GetSkyboxFile(QCommand cmd)
@@ -486,7 +486,7 @@ namespace VRSketch4.Dialog
                 return;
             }
             SceneLoader.OneShotEvent(SkyboxPicker.SaveInRegistry);
-            SceneLoader.Get<Model.Model>().TeleportOutOfWarehouseNow();
+            SceneLoader.Get<Model>().TeleportOutOfWarehouseNow();
             SettingsDialog.RefreshPage<SettingsRendering>();
         }
 
@@ -497,14 +497,14 @@ namespace VRSketch4.Dialog
             if (!SkyboxPicker.CustomSkybox)
                 return;
 
-            SceneLoader.Get<Model.Model>().TeleportOutOfWarehouseNow();
+            SceneLoader.Get<Model>().TeleportOutOfWarehouseNow();
 
             var dlg = GetComponentInParent<PopupDialogCanvas>().gameObject;
             var tool = GetComponentInChildren<T_PickSkyOrientation>();
             tool.Setup();
             tool.reenable = () => dlg.SetActive(true);
             PopupDialogCanvas.Deselect();
-            PickTool.ToolBase.StartUsingTool(tool, controller, false);
+            ToolBase.StartUsingTool(tool, controller, false);
             dlg.SetActive(false);
         }
 

@@ -35,7 +35,7 @@ namespace VRSketch4
             {
                 this.OverlayPointer(GetPos(ctrl), GetRot(ctrl));
             }
-            AlignmentHapticFeedback(closest, ctrl, cut: true);
+            AlignmentHapticFeedback(closest, ctrl, hovering: true);
             return false;
         }
 
@@ -192,7 +192,7 @@ namespace VRSketch4
                     lst[2] = lst[1] + v;
                     lst[3] = lst[0] + v;
                     UnityEngine.Vector3 normal = UnityEngine.Vector3.Cross((UnityEngine.Vector3)(loop[j] - loop[k]), (UnityEngine.Vector3)v);
-                    OverlayConvexPolygon(lst, normal, newBorderMat, intersectOverlays: true);
+                    OverlayConvexPolygon(lst, normal, newBorderMat, includes_edges: true);
                 }
                 if (source_face.holes == null || source_face.holes.Length == i)
                     break;
@@ -244,7 +244,7 @@ namespace VRSketch4
                 active ? "Whether the original face should\nbe kept or removed"
                        : "Start the action to\naccess this menu item"));
 
-            lst.Add(DistanceMenuItem("set distance...", ctrl, current_distance, OnNumbersRecognized, enabled: true));
+            lst.Add(DistanceMenuItem("set distance...", ctrl, current_distance, OnNumbersRecognized, active: true));
             return lst;
         }
     }
