@@ -545,7 +545,7 @@ namespace VRSketchCloud
 
                         default:
 							float brightness = data_length >= 1 ? unbuild.NextFloat() : 0.0f;
-							prefab.UpdateFromCloud(pos, Quaternion.Euler(rot), scale * model_size_inverse, other_player.player_color, brightness: brightness);
+							prefab.UpdateFromCloud(pos, Quaternion.Euler(rot), scale * model_size_inverse, other_player.player_color, brighter_color: brightness);
 							prefab.SetUserName(other_player.user_name);
 							break;
 					}

@@ -470,7 +470,7 @@ namespace VRSketch4
                     break;
 
                 case "auto_transform_cdefs_done":
-                    model.geometry.bkgnd_thread.RStartUpdate(new int[] { }, command.v);
+                    model.geometry.bkgnd_thread.RStartUpdate(new int[] { }, command.v, null, null);
                     model.geometry.bkgnd_thread.RFlush(false);
                     break;
 

@@ -1487,7 +1487,7 @@ namespace VRSketch4
             var geometry1 = model.geometry;
             var compute = new BkgndThread.Compute<FaceGeometry>(delegate {
                 using (var a = geometry1.WaitBVHAccess()) {
-                    return LaserFinder.Th_RayTrace(a, ray1, throw_in_bvhs:false);
+                    return LaserFinder.Th_RayTrace(a, ray1, in_any_group:false);
                 }});
             FaceGeometry closest_face;
             while (true) {

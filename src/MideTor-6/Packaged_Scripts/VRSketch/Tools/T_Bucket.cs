@@ -516,7 +516,7 @@ namespace VRSketch4
             if (ray_length > 0)
             {
                 if (ray_length > 1000) ray_length = 1000;
-                OverlayEdge((Vector3d)ray.origin, (Vector3d)(ray.origin + ray_length * ray.direction), pickerMat, irradiate: false, extended_color: false);
+                OverlayEdge((Vector3d)ray.origin, (Vector3d)(ray.origin + ray_length * ray.direction), pickerMat);
             }
 
             return hit;
