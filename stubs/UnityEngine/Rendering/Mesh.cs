@@ -22,6 +22,7 @@ namespace UnityEngine
     {
         Vector3[] verts = new Vector3[0], norms = new Vector3[0];
         Vector2[] uvs = new Vector2[0];
+        Vector3[] uvws;    // the full UVs when set as Vector3 (projective texture coordinates)
         List<(int[] idx, MeshTopology topo)> subs = new List<(int[], MeshTopology)> { (new int[0], MeshTopology.Triangles) };
 
         public Rendering.IndexFormat indexFormat { get; set; }
@@ -32,10 +33,16 @@ namespace UnityEngine
 
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = value.ToArray(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = value.ToArray(); }
-        public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = value.ToArray(); }
+        public Vector2[] uv { get => (Vector2[])uvs.Clone(); set { uvs = value.ToArray(); uvws = null; } }
         public void SetVertices(IEnumerable<Vector3> v) => verts = v.ToArray();
         public void SetNormals(IEnumerable<Vector3> v) => norms = v.ToArray();
-        public void SetUVs(int channel, IEnumerable<Vector2> v) { if (channel == 0) uvs = v.ToArray(); }
+        public void SetUVs(int channel, IEnumerable<Vector2> v) { if (channel == 0) { uvs = v.ToArray(); uvws = null; } }
+        public void SetUVs(int channel, IEnumerable<Vector3> v) { if (channel == 0) { uvws = v.ToArray(); uvs = uvws.Select(w => (Vector2)w).ToArray(); } }
+        public void GetUVs(int channel, List<Vector3> result)
+        {
+            result.Clear();
+            if (channel == 0) result.AddRange(uvws ?? uvs.Select(w => (Vector3)w).ToArray());
+        }
 
         public int subMeshCount
         {
@@ -94,13 +101,13 @@ namespace UnityEngine
 
         public void Clear()
         {
-            verts = new Vector3[0]; norms = new Vector3[0]; uvs = new Vector2[0];
+            verts = new Vector3[0]; norms = new Vector3[0]; uvs = new Vector2[0]; uvws = null;
             subMeshCount = 1; subs[0] = (new int[0], MeshTopology.Triangles);
         }
 
         internal Mesh Copy()
         {
-            return new Mesh { verts = verts, norms = norms, uvs = uvs, subs = new List<(int[], MeshTopology)>(subs), indexFormat = indexFormat,
+            return new Mesh { verts = verts, norms = norms, uvs = uvs, uvws = uvws, subs = new List<(int[], MeshTopology)>(subs), indexFormat = indexFormat,
                 bounds = bounds, bindposes = bindposes, boneWeights = boneWeights, name = name + " Instance" };
         }
     }

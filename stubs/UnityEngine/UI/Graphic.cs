@@ -33,7 +33,10 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic { }
 
-    public class Image : MaskableGraphic { }
+    public class Image : MaskableGraphic
+    {
+        public Sprite sprite { get; set; }
+    }
 
     public class RawImage : MaskableGraphic
     {

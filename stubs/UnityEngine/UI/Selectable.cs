@@ -37,6 +37,8 @@ namespace UnityEngine.UI
             Transition();
         }
 
+        public virtual void OnDeselect(BaseEventData eventData) { if (selected == this) { selected = null; Transition(); } }
+
         public virtual void OnPointerDown(PointerEventData eventData) { down = true; Transition(); }
         public virtual void OnPointerUp(PointerEventData eventData) { down = false; Transition(); }
         public virtual void OnPointerEnter(PointerEventData eventData) { inside = true; Transition(); }

@@ -524,7 +524,7 @@ namespace VRSketch4
             OverlayPointer(world_picked2, sel_approximate_rotation, scaleBoxSelectedPrefab);
             OverlayEdge(world_picked1, world_picked2, scaleLineMat, THICK_LINE, false);
 
-            closest_selection.FlashSnatchIcon(show: true);
+            closest_selection.FlashSnatchIcon(hovering: true);
             if (!is_adjusted)
                 OverlayEdge(closest_selection.GetPoint(), world_picked1, this.lineToSnappedMat);
 

@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+using UnityEngine;
+using BaroqueUI;
+
+namespace VRSketch4
+{
+    public class T_Teleport : ToolBase
+    {
+        public O_Pointer teleportRingPrefab;
+        public O_Pointer teleportRingDimPrefab;
+        public float walkingSpeed = 2f;     // m/s at full joystick
+
+        const float JOYSTICK_DEAD_ZONE = 0.25f;
+
+        static Vector3 position_delay;
+
+        internal KApplyGeometry apply_add_scene { get; private set; }
+        bool walking;
+
+        protected override void InitializeTool()
+        {
+            apply_add_scene = KApplyGeometry.Prebuild("Add scene", null);
+        }
+
+        public override bool IsEditTool() { return false; }
+
+        public static O_Pointer GetBlinkingTeleportRing(float duty)
+        {
+            /* the ring shown on the free controller: lit during 'duty' of each half-second */
+            var tool = FindTool<T_Teleport>();
+            bool lit = Timed.time.MultiplyModulo(2f, 1f) < duty;
+            return lit || tool.teleportRingDimPrefab == null ? tool.teleportRingPrefab : tool.teleportRingDimPrefab;
+        }
+
+        public static Vector3 GetPositionDelay()
+        {
+            /* how much the world moved in this frame by walking with the joystick */
+            return position_delay;
+        }
+
+        protected override bool HandleHover(Controller ctrl)
+        {
+            CustomHint(ctrl, "teleport");
+            OverlayPointer(GetPos(ctrl), GetRot(ctrl));
+            if (!PressDown(ctrl))
+                return false;
+            StartTeleport(ctrl);
+            return true;
+        }
+
+        protected override void HandleDrag(Controller follow_ctrl, Controller other_ctrl = null)
+        {
+            if (!HandleTeleport(follow_ctrl))
+                Cancel();
+        }
+
+        protected override bool AlwaysStopAfterTriggerRelease()
+        {
+            return true;
+        }
+
+        protected override void HandleAccept()
+        {
+            AcceptTeleport();
+        }
+
+        protected override void HandleCancel()
+        {
+            CancelTeleport();
+        }
+
+        public void StartTeleport(Controller ctrl)
+        {
+            HandActionStopWalking();
+            SceneLoader.Get<Teleporter>().TeleportDown();
+        }
+
+        public bool HandleTeleport(Controller ctrl)
+        {
+            if (!ctrl.isReady)
+                return false;
+            var anim = new Teleporter.TeleportAnim();
+            SceneLoader.Get<Teleporter>().TeleportDrag(ctrl, null, ref anim);
+            CustomHint(ctrl, "teleport");
+            return true;
+        }
+
+        public void AcceptTeleport()
+        {
+            if (SceneLoader.Get<Teleporter>().TeleportUp(out Vector3 point))
+                StartTeleportingTo(point);
+        }
+
+        public void CancelTeleport()
+        {
+            SceneLoader.Get<Teleporter>().CancelArc();
+        }
+
+        public void StartTeleportingTo(Vector3 global_point)
+        {
+            /* the user's feet end up at 'global_point', the scale of the model is kept */
+            new Model.TeleportingRegular
+            {
+                destination_position = model.transform.InverseTransformPoint(global_point),
+                destination_scale = model.transform.localScale.y,
+            }.Start();
+        }
+
+        public static void DoJoystickTrackingForContinuousMovement(Controller[] controllers)
+        {
+            /* walking: the joystick of a controller holding the teleport tool moves the user
+               horizontally in the direction of the head */
+            position_delay = Vector3.zero;
+            var tool = FindTool<T_Teleport>();
+            if (tool == null)
+                return;
+            if (GetCurrentlyUsedTool() == null)
+                foreach (var ctrl in controllers)
+                {
+                    if (!ctrl.isReady || !(tsel_ui.GetTool(ctrl) is T_Teleport))
+                        continue;
+                    var stick = ctrl.touchpadPosition;
+                    if (stick.magnitude < JOYSTICK_DEAD_ZONE)
+                        continue;
+                    var forward = Vector3.ProjectOnPlane(Baroque.GetHeadTransform().forward, Vector3.up).normalized;
+                    var right = Vector3.Cross(Vector3.up, forward);
+                    position_delay = (forward * stick.y + right * stick.x) * (tool.walkingSpeed * Time.deltaTime);
+                    model.transform.position -= position_delay;
+                    tool.walking = true;
+                    return;
+                }
+            tool.HandActionStopWalking();
+        }
+
+        public void HandActionStopWalking()
+        {
+            if (!walking)
+                return;
+            walking = false;
+            new Model.TeleportingContinuousMovementDone { fadeout_time = 0 }.Start();
+        }
+    }
+}
