@@ -168,6 +168,7 @@ namespace VRSketch4
                             waiting_direct = null;
                     }
                     binary_conn.SendAll(data);
+                    DownloadStats.main_upload.Add(data.Length);
                 }
             }
             catch (Exception e)
@@ -223,6 +224,7 @@ namespace VRSketch4
                 int count = binary_conn.Receive(buffer, pos, buffer.Length);
                 if (count <= 0)
                     return false;
+                DownloadStats.main_download.Add(count);
                 pos += count;
             }
             return true;

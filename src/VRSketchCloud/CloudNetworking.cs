@@ -23,6 +23,7 @@ namespace VRSketchCloud
         readonly IncomingBytes incoming = new IncomingBytes();
         SessionLink link;
         volatile bool disconnected;
+        bool told_no_sketchup;
 
         public MultiPlayer multiplayer => link?.multiplayer;
 
@@ -155,9 +156,12 @@ namespace VRSketchCloud
             return incoming.Receive(input, start, stop);
         }
 
-        // what the app would send to SketchUp: nobody edits a cloud model, so it goes nowhere
+        // what the app would send to SketchUp: a cloud model has no SketchUp behind it, so it goes nowhere
         void IBinaryConnection.SendAll(byte[] rawdata)
         {
+            if (!told_no_sketchup)
+                Debug.Log("cloud model: no SketchUp receives the " + rawdata.Length + " bytes sent to it");
+            told_no_sketchup = true;
         }
     }
 }
