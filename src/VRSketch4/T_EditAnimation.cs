@@ -79,7 +79,6 @@ namespace VRSketch4
             }
             var box = new NotAlignedBounds(GroupBounds(), ggeom.matrix * AnimationMatrix());
             OverlayBox(box, anim_tool.cubeMaterialEdit);
-            OverlayPointer(GetPos(follow_ctrl), GetRot(follow_ctrl));
             CustomHint(follow_ctrl, variable >= EVariable.RotX
                 ? string.Format("rotate around {0}: {1:F0}°", "XYZ"[variable - EVariable.RotX], amount)
                 : string.Format("move along {0}: {1}", "XYZ"[variable - EVariable.X], Distance2Text(Math.Abs(amount))));

@@ -94,7 +94,8 @@ namespace VRSketch4
             }
             if (fedefs.Count > 0)
             {
-                HideTemporarily(fedefs);
+                if (copies == 0)
+                    HideTemporarily(fedefs);
                 foreach (var fed in fedefs)
                     edges.AddRange(fed.EnumEdges());
             }

@@ -8,7 +8,7 @@ namespace VRSketch4
     {
         public O_Pointer teleportRingPrefab;
         public O_Pointer teleportRingDimPrefab;
-        public float walkingSpeed = 2f;     // m/s at full joystick
+        const float WALKING_SPEED = 2f;     // m/s at full joystick
 
         const float JOYSTICK_DEAD_ZONE = 0.25f;
 
@@ -124,7 +124,7 @@ namespace VRSketch4
                         continue;
                     var forward = Vector3.ProjectOnPlane(Baroque.GetHeadTransform().forward, Vector3.up).normalized;
                     var right = Vector3.Cross(Vector3.up, forward);
-                    position_delay = (forward * stick.y + right * stick.x) * (tool.walkingSpeed * Time.deltaTime);
+                    position_delay = (forward * stick.y + right * stick.x) * (WALKING_SPEED * Time.deltaTime);
                     model.transform.position -= position_delay;
                     tool.walking = true;
                     return;
