@@ -21,6 +21,10 @@ namespace VRSketch4
             {
                 action();
             }
+            catch (PlatformNotSupportedException e) when (e.TargetSite?.Name == nameof(Thread.Abort))
+            {
+                // Thread.CurrentThread.Abort() (e.g. GeomBkgndThread.RShutdown): the thread ends, as in Unity
+            }
             catch (Exception e)
             {
                 Debug.LogException(e);
