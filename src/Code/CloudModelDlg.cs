@@ -356,10 +356,10 @@ namespace VRSketch4.Standalone
 
         void ClickOpenCloudModel(ModelDesc model)
         {
-            string remote_model = "https://models.example/m/" + model.hash;
+            string remote_model = CloudServerSetting.Rebase("https://models.example/m/" + model.hash);
             Debug.Log("ClickOpenCloudModel: " + remote_model);
             SceneLoader.OneShotEvent(() => SceneLoader.Get<NetworkConn>().LoadRemoteModel(remote_model,
-                        "https://models.example"));
+                        CloudServerSetting.Rebase("https://models.example")));
 
             loading_model_started = true;
             GetComponent<Dialog.PopupDialog>().DoCloseDialog();  // must be done within the same frame
@@ -406,7 +406,7 @@ namespace VRSketch4.Standalone
         {
             statusBarText.text = "Fetching code...";
 
-            string url = "https://models.example/checkout/oculus/register/" + model_list.device_key + RandomURLTail();
+            string url = CloudServerSetting.Rebase("https://models.example/checkout/oculus/register/") + model_list.device_key + RandomURLTail();
             Debug.Log("https://models.example/checkout/oculus/register/<device key>");
             var www = new WWW(url);
             yield return www;
@@ -435,7 +435,7 @@ namespace VRSketch4.Standalone
             statusBarText.text = "Disconnecting...";
             short_code_expiry = Time.time + 20f;
 
-            string url1 = "https://models.example/checkout/oculus/unassociate/" + model_list.device_key + RandomURLTail();
+            string url1 = CloudServerSetting.Rebase("https://models.example/checkout/oculus/unassociate/") + model_list.device_key + RandomURLTail();
             Debug.Log("https://models.example/checkout/oculus/unassociate/<device key>");
             var www1 = new WWW(url1);
             yield return www1;

@@ -62,6 +62,7 @@ namespace VRSketch4
         {
 
             model = SceneLoader.Get<Model>();
+            cloud_base_url = CloudServerSetting.Rebase(cloud_base_url);
 
             SceneLoader.OneShotEvent(() =>
             {

@@ -38,7 +38,7 @@ namespace VRSketch4.Standalone
                 CloudModelDlg.RefreshSessionBtn();
                 lock (ws_lock)
                 {
-                    ws = new WebSocket(CLOUD_SESSION_URL_PREFIX + device_key);
+                    ws = new WebSocket(CloudServerSetting.Rebase(CLOUD_SESSION_URL_PREFIX) + device_key);
                     ws.OnOpen += Ws_OnOpen;
                     ws.OnMessage += Ws_OnMessage;
                     ws.OnError += Ws_OnError;
