@@ -58,7 +58,7 @@ namespace VRSketch4.Dialog
 
         public void Leave(Controller ctrl)
         {
-            if (!cursors.TryGetValue(ctrl, out var cursor))
+            if (ctrl == null || !cursors.TryGetValue(ctrl, out var cursor))
                 return;
             cursors.Remove(ctrl);
             if (cursor.pressed != null)

@@ -19,7 +19,8 @@
 //   {"asset": "Folder/Name"}      another file, through Resources.Load (a prefab's component for a component field),
 //   {"blank": true}               a blank placeholder of the field's type (missing art: Material, Mesh, Texture2D,
 //                                 Sprite, Shader, AudioClip); {"blank": "UnityEngine.Texture2D"} names the type,
-//   {field: value, ...}           a [Serializable] class or struct.
+//   {field: value, ...}           a [Serializable] class or struct; a UnityEvent holds the calls set in the editor:
+//                                 {"m_PersistentCalls": [{"m_Target": {"ref": ...}, "m_MethodName": "...", "m_IntArgument": 1}]}.
 // Example, Resources/Tools/Model_Pencil.json:
 //   { "name": "Model_Pencil", "components": [
 //       { "$type": "UnityEngine.Transform", "localPosition": [0, 1.2, 0] },
