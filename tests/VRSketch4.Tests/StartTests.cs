@@ -1,12 +1,10 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using VRSketch4.Dialog;
-using VRSketch4.Example;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -36,11 +34,7 @@ namespace VRSketch4.Tests
             Application.logMessageReceived += log;
             try
             {
-                string data = Path.Combine(Path.GetTempPath(), "vrsketch-start-test");
-                if (Directory.Exists(data))
-                    Directory.Delete(data, true);
-                Scenes.Start(data);
-                PlayerLoop.RunFrames(90);     // the launcher, 0.25 s, then Scene 1 and its first second
+                SceneFixture.EnsureStarted();
 
                 Assert.True(SceneManager.GetSceneByName("Scene 1").IsValid());
                 var model = SceneLoader.Get<Model>();
