@@ -55,7 +55,7 @@ namespace VRSketch4 {
 
                 double cur_time = DownloadStats.realtimeSinceStartup;
                 yield return new WaitForSecondsRealtime(
-                    (float)(cur_time - (int)cur_time + 0.05));
+                    (float)(1.0 - (cur_time - (int)cur_time) + 0.05));
             }
         }
 
