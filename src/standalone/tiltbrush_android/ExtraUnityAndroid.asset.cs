@@ -18,6 +18,7 @@ namespace VRSketch4
         public TcpListener StartListeningOnPort(int port)
         {
             TcpListener setup_listener = new TcpListener(IPAddress.Any, port);
+            setup_listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             setup_listener.Start();
 
             var udp_client = new UdpClient();
