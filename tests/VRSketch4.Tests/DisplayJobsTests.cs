@@ -71,9 +71,9 @@ namespace VRSketch4.Tests
             var go = new GameObject("download");
             var panel = go.AddComponent<DownloadPanel>();
             panel.text = go.AddComponent<Text>();
-            DownloadStats.show_main = true;
             for (int i = 0; i < 180; i++)     // about 10 KB a second, whatever the refresh times
             {
+                DownloadStats.show_main = true;     // as a cloud link keeps it, whatever connection the scene takes meanwhile
                 DownloadStats.main_download.Add(170);
                 DownloadStats.main_upload.Add(1);
                 PlayerLoop.RunFrame();
