@@ -8,6 +8,8 @@ namespace VRSketch4
     {
         public O_Pointer teleportRingPrefab;
         public O_Pointer teleportRingDimPrefab;
+        public GrayTool settingsPrefab;         // tool box entries that open the dialogs
+        public GrayTool cloudModelsPrefab;
         const float WALKING_SPEED = 2f;     // m/s at full joystick
 
         const float JOYSTICK_DEAD_ZONE = 0.25f;
@@ -23,6 +25,25 @@ namespace VRSketch4
         }
 
         public override bool IsEditTool() { return false; }
+
+        public override void PrepareMenuOptions(AddGrayedToolDelegate add_tool)
+        {
+            GrayTool myGrayTool = GetComponent<GrayTool>();
+
+            // left of the teleport tool: the settings dialog (on the page shown last), then the cloud models
+            GrayTool buttonSettings = Instantiate(settingsPrefab, transform.parent);
+            buttonSettings.transform.localPosition = myGrayTool.original_xyz + new Vector3(-0.06f, 0, 0);
+            buttonSettings.executeCmd = delegate (Controller ctrl)
+            {
+                Dialog.PopupDialogsContainer.OpenDialog<Dialog.SettingsDialog>(ctrl);
+            };
+            add_tool(buttonSettings, myGrayTool);
+
+            GrayTool buttonCloudModels = Instantiate(cloudModelsPrefab, transform.parent);
+            buttonCloudModels.transform.localPosition = myGrayTool.original_xyz + new Vector3(-0.06f, 0.06f, 0);
+            buttonCloudModels.executeCmd = Standalone.CloudModelDlg.ShowCloudModelCmd;
+            add_tool(buttonCloudModels, myGrayTool);
+        }
 
         public static O_Pointer GetBlinkingTeleportRing(float duty)
         {
