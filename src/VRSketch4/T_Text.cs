@@ -26,6 +26,8 @@ namespace VRSketch4
 
         TextNoteDisplay moving;     // null when adding a new text
         Vector3d grab_offset, new_position;
+        Controller pressed_ctrl;
+        Vector3d added_position;    // the new text, whose sound dialog opens once the text is shown
 
         protected override void InitializeTool()
         {
@@ -70,6 +72,7 @@ namespace VRSketch4
                 moving = dpy;
                 new_position = dpy.d_textpivot;
                 grab_offset = new_position - GetPos(ctrl);
+                pressed_ctrl = ctrl;
                 return true;
             }
             var closest = FindClosest(ctrl);
@@ -80,6 +83,7 @@ namespace VRSketch4
                 return false;
             moving = null;
             new_position = closest.GetPoint();
+            pressed_ctrl = ctrl;
             return true;
         }
 
@@ -115,7 +119,32 @@ namespace VRSketch4
                 text = moving == null ? "enter text..." : null,
             };
             ExecuteOp.ExecuteOperations(new List<object> { op, moving == null ? apply_add_text : apply_move_text });
+
+            // the sound recording of the text (AudioDlgPlayer): on the text touched, or on the new one when it shows
+            TextNotes.text_notes_updated -= AddedTextShown;
+            if (moving != null)
+                OpenAudioDialog(moving);
+            else
+            {
+                added_position = new_position;
+                TextNotes.text_notes_updated += AddedTextShown;
+            }
             moving = null;
+        }
+
+        void AddedTextShown()
+        {
+            var dpy = PickTextEntity(model.transform.TransformPoint((Vector3)added_position), out _);
+            if (dpy == null)
+                return;
+            TextNotes.text_notes_updated -= AddedTextShown;
+            OpenAudioDialog(dpy);
+        }
+
+        void OpenAudioDialog(TextNoteDisplay dpy)
+        {
+            var dlg = Dialog.PopupDialogsContainer.OpenDialog<Dialog.AudioDlgPlayer>(pressed_ctrl);
+            dlg.dpy = dpy;
         }
 
         protected override void HandleCancel()
