@@ -52,17 +52,13 @@ namespace VRSketch4.Tests
         [Fact]
         public void FPSDisplay_shows_the_frames_of_the_last_second()
         {
-            var go = new GameObject("fps");
-            var canvas = go.AddComponent<Canvas>();
-            var fps = go.AddComponent<FPSDisplay>();
-            fps.text = go.AddComponent<Text>();
-            PlayerLoop.RunFrame();
-            Assert.False(canvas.enabled);
+            SceneFixture.EnsureStarted();
+            var fps = SceneLoader.Get<FPSDisplay>();        // the scene's
+            Assert.False(fps.GetComponent<Canvas>().enabled);
             RunUntilNextSecond();
             RunUntilNextSecond();
             Assert.InRange(int.Parse(FPSDisplay.current_fps), 59, 61);     // a frame of jitter on the window
             Assert.Equal(FPSDisplay.current_fps + " FPS", fps.text.text);
-            Object.DestroyImmediate(go);
         }
 
         [Fact]
