@@ -281,10 +281,12 @@ namespace VRSketch4
             return geoms.Count == 0 ? null : new SelectAlongEdge(a, b, Vector3d.LerpUnclamped(a, b, 0.5), geoms);
         }
 
-        // the model changed: the selection is drawn again, the inference points are gone
+        // the model changed: the selection is drawn again, the inference points are gone, the tools
+        // drop the state of the old model (ToolSelectionUI.ModelWasUpdated)
         public void UpdateComplete(bool orient_anim_only)
         {
             current_group_bounds = null;
+            SceneLoader.Get<ToolSelectionUI>().ModelWasUpdated(orient_anim_only);
             if (orient_anim_only)
                 return;
             ClearInputPoints();
