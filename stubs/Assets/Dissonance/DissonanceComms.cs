@@ -1,6 +1,8 @@
-// Plain stand-in for Dissonance's DissonanceComms, VoicePlayerState and VoiceBroadcastTrigger: the players of the voice chat.
+// Plain stand-in for Dissonance's DissonanceComms, VoicePlayerState and VoiceBroadcastTrigger: the players of the voice chat,
+// the local one captured from the microphone.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Dissonance
@@ -9,6 +11,8 @@ namespace Dissonance
     {
         string local_player_name;
         readonly List<VoicePlayerState> players = new List<VoicePlayerState>();
+        AudioClip capture;
+        int read_position;
 
         public string LocalPlayerName {
             get {
@@ -28,6 +32,37 @@ namespace Dissonance
                 return players.Find(p => p.Name == player_id);
         }
 
+        // the capture: the microphone's samples of each frame are the local player's amplitude; the player speaks
+        // while the broadcast trigger is on and the samples are above silence
+        void Update()
+        {
+            if (capture == null) {
+                capture = UnityEngine.Microphone.Start(null, true, 10, 48000);
+                Audio.Capture.Microphone.recordingClip = capture;
+                Audio.Capture.Microphone.any_change = true;
+                read_position = 0;
+            }
+            int position = UnityEngine.Microphone.GetPosition(null);
+            var samples = new float[(position - read_position + capture.samples) % capture.samples];
+            capture.GetData(samples, read_position);
+            read_position = position;
+            var local = FindPlayer(LocalPlayerName);
+            local.Amplitude = samples.Length == 0 ? 0f : samples.Max(Math.Abs);
+            var trigger = GetComponent<VoiceBroadcastTrigger>();
+            local.IsSpeaking = trigger != null && trigger.enabled && local.Amplitude > SILENCE;
+        }
+
+        void OnDisable()
+        {
+            if (capture == null)
+                return;
+            UnityEngine.Microphone.End(null);
+            Audio.Capture.Microphone.recordingClip = capture = null;
+            Audio.Capture.Microphone.any_change = true;
+        }
+
+        const float SILENCE = 0.01f;
+
         // from any thread
         internal void AddPlayer(string player_id)
         {
@@ -38,7 +73,7 @@ namespace Dissonance
         }
     }
 
-    // no audio is captured or played here: a player never speaks, at amplitude 0
+    // the local player speaks at the amplitude of the capture; no audio is played here, the remote players never speak
     public class VoicePlayerState
     {
         public string Name { get; }

@@ -5,7 +5,7 @@ namespace Dissonance.Audio.Capture
 {
     public static class Microphone
     {
-        // set when the capture changes device or clip; the stand-in captures nothing, so no clip
+        // set when the capture changes device or clip; the clip that DissonanceComms records into, while it captures
         public static bool any_change;
         public static AudioClip recordingClip;
     }

@@ -1,6 +1,9 @@
-// Plain stand-in for the Unity engine: the audio device. Clips keep their samples, sources play nothing, the microphone records silence.
+// Plain stand-in for the Unity engine: the audio device. Clips keep their samples, sources play nothing, the microphone records
+// the host's WAV file, or silence.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 
 namespace UnityEngine
 {
@@ -65,11 +68,47 @@ namespace UnityEngine
         public static int outputSampleRate => 48000;
     }
 
+    // The microphone hears the samples of the host's WAV file (SetInputFile) from the start of each recording, then
+    // silence; without a file, silence.
     public static class Microphone
     {
-        class Rec { public AudioClip clip; public bool loop; public float t0; }
+        class Rec { public AudioClip clip; public bool loop; public float t0; public int written; }
         static readonly Dictionary<string, Rec> recs = new Dictionary<string, Rec>();
+        static float[] input;           // mono
+        static int input_frequency;
         public static string[] devices => new[] { "Microphone" };
+
+        // host side: a WAV file, PCM of 16 bits
+        public static void SetInputFile(string path)
+        {
+            var bytes = File.ReadAllBytes(path);
+            int channels = 0;
+            for (int pos = 12; pos + 8 <= bytes.Length; pos += 8 + BitConverter.ToInt32(bytes, pos + 4) + (BitConverter.ToInt32(bytes, pos + 4) & 1))
+            {
+                string id = Encoding.ASCII.GetString(bytes, pos, 4);
+                if (id == "fmt ")
+                {
+                    if (BitConverter.ToInt16(bytes, pos + 8) != 1 || BitConverter.ToInt16(bytes, pos + 22) != 16)
+                        throw new FormatException(path + ": not PCM of 16 bits");
+                    channels = BitConverter.ToInt16(bytes, pos + 10);
+                    input_frequency = BitConverter.ToInt32(bytes, pos + 12);
+                }
+                else if (id == "data" && channels > 0)
+                {
+                    int n = Math.Min(BitConverter.ToInt32(bytes, pos + 4), bytes.Length - pos - 8) / 2 / channels;
+                    input = new float[n];
+                    for (int i = 0; i < n; i++)
+                    {
+                        float sum = 0f;
+                        for (int c = 0; c < channels; c++)
+                            sum += BitConverter.ToInt16(bytes, pos + 8 + (i * channels + c) * 2);
+                        input[i] = sum / channels / 32768f;
+                    }
+                }
+            }
+            if (input == null)
+                throw new FormatException(path + ": no WAV sound");
+        }
 
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
@@ -83,11 +122,27 @@ namespace UnityEngine
         {
             if (!recs.TryGetValue(deviceName ?? "", out var r)) return 0;
             int pos = (int)((Time.time - r.t0) * r.clip.frequency);
+            Record(r, r.loop ? pos : Math.Min(pos, r.clip.samples));
             if (r.loop) return pos % r.clip.samples;
             if (pos < r.clip.samples) return pos;
             recs.Remove(deviceName ?? "");
             return 0;
         }
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq) { minFreq = 0; maxFreq = 0; }
+
+        // the samples heard until 'upto' (counted from the start of the recording) into the clip, at its frequency
+        static void Record(Rec r, int upto)
+        {
+            int from = Math.Max(r.written, upto - r.clip.samples);
+            if (input == null || from >= upto) return;
+            var buffer = new float[upto - from];
+            for (int i = 0; i < buffer.Length; i++)
+            {
+                long k = (long)(from + i) * input_frequency / r.clip.frequency;
+                buffer[i] = k < input.Length ? input[k] : 0f;
+            }
+            r.clip.SetData(buffer, from % r.clip.samples);
+            r.written = upto;
+        }
     }
 }
