@@ -15,7 +15,7 @@ namespace UnityEngine.UI
     {
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
-        static Selectable selected;
+        internal static Selectable selected;
         bool m_Interactable = true, inside, down;
         public ColorBlock colors = new ColorBlock { normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f) };
 
@@ -146,6 +146,7 @@ namespace UnityEngine.UI
         public int selectionAnchorPosition { get => anchor; set => anchor = Clamp(value); }
         public int selectionFocusPosition { get => focus; set => focus = Clamp(value); }
         public void ForceLabelUpdate() { if (textComponent != null) textComponent.text = m_Text; }
+        public bool isFocused => selected == this;     // selected, the system keyboard types into it
         public virtual void OnPointerClick(PointerEventData eventData) { if (IsActive() && IsInteractable()) Select(); }
     }
 
