@@ -4,8 +4,8 @@ using UnityEngine.UI;
 namespace VRSketch4.Dialog
 {
     /* The keys of a keyboard inside a dialog page (the warehouse page's keyboardBox): each button under it
-     * types the text of its label into inputField, except the buttons named Backspace and Space; the
-     * button named Enter does only what its onClick is set to in the prefab.
+     * types into inputField as TextKeypad's keys do; the button named Enter does only what its onClick is
+     * set to in the prefab.
      */
     public class KeyboardBox : MonoBehaviour
     {
@@ -17,28 +17,8 @@ namespace VRSketch4.Dialog
             {
                 var key = btn;
                 if (key.name != "Enter")
-                    key.onClick.AddListener(() => KeyPressed(key));
+                    key.onClick.AddListener(() => TextKeypad.Type(inputField, key));
             }
-        }
-
-        void KeyPressed(Button key)
-        {
-            string text = inputField.text;
-            switch (key.name)
-            {
-                case "Backspace":
-                    if (text.Length > 0)
-                        text = text.Substring(0, text.Length - 1);
-                    break;
-                case "Space":
-                    text += " ";
-                    break;
-                default:
-                    text += key.GetComponentInChildren<Text>().text;
-                    break;
-            }
-            inputField.text = text;
-            inputField.caretPosition = text.Length;
         }
     }
 }

@@ -52,6 +52,18 @@ namespace VRSketch4.Dialog
                 case "Shift":
                     SetShift(!shift);
                     return;
+            }
+            Type(inputField, key);
+            if (key.name != "Backspace" && key.name != "Space")
+                SetShift(false);
+        }
+
+        // a key that types into 'field': Backspace, Space, or the text of its label (also KeyboardBox's keys)
+        public static void Type(InputField field, Button key)
+        {
+            string text = field.text;
+            switch (key.name)
+            {
                 case "Backspace":
                     if (text.Length > 0)
                         text = text.Substring(0, text.Length - 1);
@@ -61,11 +73,10 @@ namespace VRSketch4.Dialog
                     break;
                 default:
                     text += key.GetComponentInChildren<Text>().text;
-                    SetShift(false);
                     break;
             }
-            inputField.text = text;
-            inputField.caretPosition = text.Length;
+            field.text = text;
+            field.caretPosition = text.Length;
         }
 
         void SetShift(bool value)
