@@ -19,6 +19,7 @@ public static class OVRInput
         public bool pressed;
         public bool down_pending, up_pending;
         public int down_frame = -1, up_frame = -1;
+        public int press_frame = -1, held_frame = -1;     // a press released before a frame read it is seen in the next frame
     }
 
     static readonly Dictionary<(Button, Controller), ButtonState> buttons = new Dictionary<(Button, Controller), ButtonState>();
@@ -40,7 +41,7 @@ public static class OVRInput
     public static bool Get(Button b, Controller c = Controller.Active)
     {
         foreach (var one in single)
-            if ((c & one) != 0 && State(b, one).pressed)
+            if ((c & one) != 0 && (State(b, one).pressed || State(b, one).held_frame == Time.frameCount))
                 return true;
         return false;
     }
@@ -108,8 +109,8 @@ public static class OVRInput
                 if (s.pressed == pressed)
                     continue;
                 s.pressed = pressed;
-                if (pressed) s.down_pending = true;
-                else s.up_pending = true;
+                if (pressed) { s.down_pending = true; s.press_frame = Time.frameCount; }
+                else { s.up_pending = true; if (s.press_frame == Time.frameCount) s.held_frame = Time.frameCount + 1; }
                 // the trigger and grip buttons are their axes, fully pressed or released
                 if (b == Button.PrimaryIndexTrigger) axes1d[(Axis1D.PrimaryIndexTrigger, one)] = pressed ? 1f : 0f;
                 if (b == Button.PrimaryHandTrigger) axes1d[(Axis1D.PrimaryHandTrigger, one)] = pressed ? 1f : 0f;
