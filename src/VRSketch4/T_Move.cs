@@ -41,7 +41,7 @@ namespace VRSketch4
 
         protected override bool HandleHover(Controller ctrl)
         {
-            var closest = FindClosest(ctrl, 32);
+            var closest = FindClosest(ctrl, 32 | 128);      // 128: also the section plane
             if (closest is Selection.SelectVertex)
                 closest = closest.GiveUpSelection(GetPos(ctrl));    // vertices move with their edges or faces
             AlignmentHapticFeedback(closest, ctrl, true);
@@ -105,8 +105,8 @@ namespace VRSketch4
 
         protected override void HandleDrag(Controller follow_ctrl, Controller other_ctrl = null)
         {
-            AddOtherInputPoints(other_ctrl);
             var closest = FindClosest(follow_ctrl, 96);
+            AddOtherInputPointsLockable(other_ctrl, ref closest, start_ip);
             var opt = new AdjustOpt
             {
                 follow_ctrl = follow_ctrl,
@@ -121,6 +121,7 @@ namespace VRSketch4
             OverlayPointer(end_point, GetRot(follow_ctrl));
             current_distance = OverlayDistanceKeypad(other_ctrl, start_point, end_point, fixed_distance != 0, OnNumberTyped);
             DrawMoved(Translation());
+            (moving[0] as T_SectionPlane.SelectSectionPlane)?.MoveHandleDrag(Translation());
         }
 
         Matrix4x4d Translation()
@@ -153,6 +154,7 @@ namespace VRSketch4
 
         protected override void HandleAccept()
         {
+            (moving[0] as T_SectionPlane.SelectSectionPlane)?.MoveHandleAccept();
             var trans = Translation();
             var msgs = new List<object>();
             if ((end_point - start_point).sqrMagnitude > EPSILON * EPSILON)
@@ -197,6 +199,7 @@ namespace VRSketch4
                                   "Make 3 copies, each one moved\nfurther by the same distance"),
                 PopupMenuItem.separator,
                 DistanceMenuItem("set distance...", ctrl, current_distance, OnNumberTyped),
+                LockMenuItem(),
             };
         }
 

@@ -62,8 +62,8 @@ namespace VRSketch4
                 Cancel();
                 return;
             }
-            AddOtherInputPoints(other_ctrl);
             var closest = FindClosest(follow_ctrl);
+            AddOtherInputPointsLockable(other_ctrl, ref closest, start_ip);
             var opt = new AdjustOpt
             {
                 follow_ctrl = follow_ctrl,
@@ -105,7 +105,7 @@ namespace VRSketch4
 
         public override IEnumerable<PopupMenuItem> ToolMenuCommands(Controller ctrl)
         {
-            return new[] { DistanceMenuItem("set length...", ctrl, current_distance, OnNumberTyped) };
+            return new[] { DistanceMenuItem("set length...", ctrl, current_distance, OnNumberTyped), LockMenuItem() };
         }
     }
 }
