@@ -33,13 +33,11 @@ namespace VRSketch4
         static void MoveInto(Controller ctrl, PopupDialogCanvas pdc)
         {
             inside.TryGetValue(ctrl, out var prev);
-            if (prev == pdc)
-                return;
-            if (prev != null)
+            if (prev != null && prev != pdc)
                 prev.Leave(ctrl);
             if (pdc != null)
             {
-                pdc.Enter(ctrl);
+                pdc.Enter(ctrl);        /* again if a menu or keypad hid its cursor (HideCursor) */
                 inside[ctrl] = pdc;
             }
             else
