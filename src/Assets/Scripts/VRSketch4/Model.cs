@@ -29,7 +29,7 @@ namespace VRSketch4
         public const int AA_HIDE_EDGES = 7;
         public const int AA_SAVING = 11;
         public const int _AA_COUNT = 12;
-        public enum ACTION { PICK = 3, EXPORT = 4 };    // allowed_actions[] slots between AA_EDITING and AA_HIDE_REST_OF_MODEL
+        public enum ACTION { PICK = AA_EDITING, EXPORT = 4 };    // allowed_actions[] slots: picking a tool is editing
 
         public Geometry geometry { get; private set; }
         public Materials materials { get; private set; }
