@@ -33,7 +33,8 @@ namespace VRSketchCloud
 
 		public static Color ColorForUserName(string user_name)
 		{
-			var h = user_name.GetHashCode();
+			int h = 0;
+			foreach (char c in user_name) h = h * 31 + c;     // the same in every process, unlike GetHashCode()
 			var h2 = (Math.Abs(h * 0.000012300000) % 1.0);
             return Color.HSVToRGB((float)h2, 0.5f, 0.6901961f);
 		}

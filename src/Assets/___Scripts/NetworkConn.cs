@@ -97,7 +97,7 @@ namespace VRSketch4
                 yield return new WaitForSeconds(0.25f);
             }
 
-            while (model.geometry == null && !CloudModelDlg.loading_model_started)
+            while (model.geometry == null && !CloudModelDlg.loading_model_started && local_conn == null)
             {
                 CloudModelDlg.AutoShowCloudModel();
                 yield return new WaitForSeconds(0.5f);

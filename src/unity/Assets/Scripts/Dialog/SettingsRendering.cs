@@ -229,11 +229,11 @@ namespace VRSketch4.Dialog
 
             UnityAction update_time_and_date_displayed = delegate {
                 var tod = option_shadow_time.TimeOfDay;
-                shadowTimeSlider.GetComponentInChildren<Text>().text = string.Format(
+                shadowTimeSlider.GetComponentInChildren<Text>(true).text = string.Format(
                     "{0:D2}:{1:D2}", tod.Hours, tod.Minutes);
                 var months_names = new string[] {"jan", "feb", "mar", "apr", "may", "jun",
                                                  "jul", "aug", "sep", "oct", "nov", "dec"};
-                shadowDateSlider.GetComponentInChildren<Text>().text = string.Format(
+                shadowDateSlider.GetComponentInChildren<Text>(true).text = string.Format(
                     "{0}.{1:D2}", months_names[option_shadow_time.Month - 1],
                     option_shadow_time.Day);
             };
@@ -272,8 +272,8 @@ namespace VRSketch4.Dialog
             {
                 shadowTimeSlider.interactable = false;
                 shadowDateSlider.interactable = false;
-                shadowTimeSlider.GetComponentInChildren<Text>().text = "n/a";
-                shadowDateSlider.GetComponentInChildren<Text>().text = "n/a";
+                shadowTimeSlider.GetComponentInChildren<Text>(true).text = "n/a";
+                shadowDateSlider.GetComponentInChildren<Text>(true).text = "n/a";
             }
 
 
