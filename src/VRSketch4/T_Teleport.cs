@@ -108,28 +108,48 @@ namespace VRSketch4
 
         public static void DoJoystickTrackingForContinuousMovement(Controller[] controllers)
         {
-            /* walking: the joystick of a controller holding the teleport tool moves the user
+            /* the joystick of a controller holding the teleport tool: left or right turns the user in
+               place by the turn angle option; up or down, with continuous movement on, walks
                horizontally in the direction of the head */
             position_delay = Vector3.zero;
             var tool = FindTool<T_Teleport>();
             if (tool == null)
                 return;
-            if (GetCurrentlyUsedTool() == null)
-                foreach (var ctrl in controllers)
+            foreach (var ctrl in controllers)
+            {
+                if (!ctrl.isReady || ctrl == GetControllerUsingTool() || !(tsel_ui.GetTool(ctrl) is T_Teleport))
+                    continue;
+                int turn = SwipeDetection.TrackController(ctrl) * Dialog.SettingsOptions.GetJoystickTurnAngleOption();
+                if (turn != 0)
                 {
-                    if (!ctrl.isReady || !(tsel_ui.GetTool(ctrl) is T_Teleport))
-                        continue;
-                    var stick = ctrl.touchpadPosition;
-                    if (stick.magnitude < JOYSTICK_DEAD_ZONE)
-                        continue;
-                    var forward = Vector3.ProjectOnPlane(Baroque.GetHeadTransform().forward, Vector3.up).normalized;
-                    var right = Vector3.Cross(Vector3.up, forward);
-                    position_delay = (forward * stick.y + right * stick.x) * (WALKING_SPEED * Time.deltaTime);
-                    model.transform.position -= position_delay;
-                    tool.walking = true;
-                    return;
+                    var turning = new Model.TeleportingTurnInPlace(ctrl, turn);
+                    if (TableauChanger.currentTableau != TableauChanger.Tableau.Warehouse)
+                        turning.global_position = Baroque.GetHeadTransform().position;     /* about the head */
+                    turning.Start();
                 }
+                var stick = ctrl.touchpadPosition;
+                if (Mathf.Abs(stick.y) < JOYSTICK_DEAD_ZONE || !Dialog.SettingsOptions.GetContinuousMovementOption())
+                    continue;
+                var forward = Vector3.ProjectOnPlane(Baroque.GetHeadTransform().forward, Vector3.up).normalized;
+                position_delay = forward * (stick.y * WALKING_SPEED * Time.deltaTime);
+                model.transform.position -= position_delay;
+                tool.walking = true;
+                return;
+            }
             tool.HandActionStopWalking();
+        }
+
+        protected override bool HandleCustomJoystick(Controller ctrl)
+        {
+            /* the joystick of the teleport tool moves the user (above), not another tool's scroll wheel */
+            return true;
+        }
+
+        public override IEnumerable<PopupMenuItem> ToolMenuCommands(Controller ctrl)
+        {
+            bool on = Dialog.SettingsOptions.GetContinuousMovementOption();
+            return new[] { new PopupMenuItem("continuous movement", PopupMenuItem.CheckedIf(on),
+                                             () => Dialog.SettingsOptions.SetContinuousMovementOption(!on)) };
         }
 
         public void HandActionStopWalking()
