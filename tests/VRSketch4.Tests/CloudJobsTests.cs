@@ -23,8 +23,9 @@ namespace VRSketch4.Tests
     public class CloudJobsTests
     {
         // HTTP: every GET answered {"success":false,...} (never registered, never paid); a WebSocket upgrade
-        // gets the 'on_socket' messages, then the server reads until the client closes.
-        sealed class CloudServer : IDisposable
+        // gets the 'on_socket' messages ("bin:..." binary, "sleep:N" a pause of N ms), then the server reads
+        // until the client closes.
+        internal sealed class CloudServer : IDisposable
         {
             readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             readonly Thread thread;
@@ -94,6 +95,11 @@ namespace VRSketch4.Tests
                 sockets.Add(ws);
                 foreach (var msg in on_socket)
                 {
+                    if (msg.StartsWith("sleep:"))
+                    {
+                        Thread.Sleep(int.Parse(msg.Substring(6)));
+                        continue;
+                    }
                     bool bin = msg.StartsWith("bin:");
                     ws.SendAsync(Encoding.UTF8.GetBytes(bin ? msg.Substring(4) : msg),
                                  bin ? WS.WebSocketMessageType.Binary : WS.WebSocketMessageType.Text, true, CancellationToken.None).Wait();

@@ -476,6 +476,7 @@ namespace VRSketch4.Tests
             {
                 using (RightTool("Teleport"))
                 {
+                    VRSketch4.Dialog.SettingsOptions.SetContinuousMovementOption(true);
                     OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, new Vector2(0, 1));
                     Frames(30);
                     OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, Vector2.zero);
