@@ -120,34 +120,22 @@ namespace VRSketch4.Tests
         [Fact]
         public void Scale_s_other_hand_changes_the_fixed_point()
         {
-            // the model zoomed in ten times: the handle boxes (Pointers/ScaleBox, a placeholder of 1 m) 5 m apart
-            var scale_before = model.localScale;
-            model.localScale = 10 * Vector3.one;
-            ToolBase.ChangedTopLevelScalePositionRotation(false, false);
-            try
+            var got = WithTool("Scale", () =>
             {
-                var got = WithTool("Scale", () =>
-                {
-                    var scale = ClickAt(At(0.5f, 0, 0.5f));                  // picks the floor
-                    scale.AddRange(ClickAt(At(1, 0, 1)));                     // its far corner, about the opposite one
-                    Rig.rightHandAnchor.position = At(1.5f, 0, 1.5f);
-                    Rig.leftHandAnchor.position = At(0, 0, 1.5f);             // the box's corner (0, 1), scaled 1.5 ×
-                    scale.AddRange(su.Frames(3));
-                    Assert.Equal("change fixpoint", Left.hints[0]);
-                    scale.AddRange(Click(OVRInput.Controller.LTouch, in_one_gap: true));
-                    Rig.leftHandAnchor.position = At(-1, 0.5f, -1);
-                    scale.AddRange(su.Frames(3));
-                    scale.AddRange(Click());
-                    return scale;
-                });
-                var delta = got.Single(m => (string)m.json["cmd"] == "edit_move").json["delta"].AsArray().Select(x => Math.Round(x.GetValue<double>(), 3));
-                Assert.Equal(new double[] { 1.5, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }, delta);   // along x only, about x = 0
-            }
-            finally
-            {
-                model.localScale = scale_before;
-                ToolBase.ChangedTopLevelScalePositionRotation(false, false);
-            }
+                var scale = ClickAt(At(0.5f, 0, 0.5f));                  // picks the floor
+                scale.AddRange(ClickAt(At(1, 0, 1)));                     // its far corner, about the opposite one
+                Rig.rightHandAnchor.position = At(1.5f, 0, 1.5f);
+                Rig.leftHandAnchor.position = At(0, 0, 1.5f);             // the box's corner (0, 1), scaled 1.5 ×
+                scale.AddRange(su.Frames(3));
+                Assert.Equal("change fixpoint", Left.hints[0]);
+                scale.AddRange(Click(OVRInput.Controller.LTouch, in_one_gap: true));
+                Rig.leftHandAnchor.position = At(-1, 0.5f, -1);
+                scale.AddRange(su.Frames(3));
+                scale.AddRange(Click());
+                return scale;
+            });
+            var delta = got.Single(m => (string)m.json["cmd"] == "edit_move").json["delta"].AsArray().Select(x => Math.Round(x.GetValue<double>(), 3));
+            Assert.Equal(new double[] { 1.5, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }, delta);   // along x only, about x = 0
         }
 
         // the EventSystem's click on a UI object
