@@ -61,6 +61,10 @@ namespace VRSketch4
             if (pdc == null)
                 return false;
             pdc.MouseMove(ctrl);
+            /* the joystick scrolls the scroll view under the controller */
+            foreach (var sr in pdc.GetComponentsInChildren<ScrollRect>())
+                if (((RectTransform)sr.transform).rect.Contains(sr.transform.InverseTransformPoint(ctrl.position)))
+                    HandleScrollingFromAfar(ctrl, pdc, sr.gameObject);
             if (!PressDown(ctrl))
                 return false;
             pdc.MouseDown(ctrl);

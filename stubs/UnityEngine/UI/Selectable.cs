@@ -149,10 +149,40 @@ namespace UnityEngine.UI
         public virtual void OnPointerClick(PointerEventData eventData) { if (IsActive() && IsInteractable()) Select(); }
     }
 
+    // The content moves within the viewport (the ScrollRect's own rectangle if none): a normalized position of 0 shows
+    // the content's left or bottom edge, 1 its right or top edge, as in Unity.
     public class ScrollRect : UIBehaviour
     {
-        public RectTransform content;
-        public float horizontalNormalizedPosition, verticalNormalizedPosition = 1;
+        public RectTransform content, viewport;
+
+        RectTransform View => viewport != null ? viewport : (RectTransform)transform;
+
+        // along the axis, in the view's space: where the content starts and its size, where the view starts and its size
+        (float cmin, float csize, float vmin, float vsize) Bounds(int axis)
+        {
+            Rect c = content.rect, v = View.rect;
+            float a = View.InverseTransformPoint(content.TransformPoint(new Vector3(c.x, c.y, 0)))[axis];
+            float b = View.InverseTransformPoint(content.TransformPoint(new Vector3(c.x + c.width, c.y + c.height, 0)))[axis];
+            return (Mathf.Min(a, b), Mathf.Abs(b - a), axis == 0 ? v.x : v.y, axis == 0 ? v.width : v.height);
+        }
+
+        float GetNormalized(int axis)
+        {
+            var (cmin, csize, vmin, vsize) = Bounds(axis);
+            if (csize <= vsize) return vmin > cmin ? 1 : 0;
+            return (vmin - cmin) / (csize - vsize);
+        }
+
+        void SetNormalized(float value, int axis)
+        {
+            var (cmin, csize, vmin, vsize) = Bounds(axis);
+            var move = Vector3.zero;
+            move[axis] = vmin - value * (csize - vsize) - cmin;
+            content.position += View.TransformVector(move);
+        }
+
+        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
+        public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
         public Vector2 normalizedPosition
         {
             get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
