@@ -137,7 +137,7 @@ namespace VRSketch4.Dialog
             foreach (var graphic in GetComponentsInChildren<Graphic>())
             {
                 var rtr = graphic.rectTransform;
-                if (rtr == null || !graphic.IsActive() || InHint(rtr))
+                if (rtr == null || !graphic.IsActive() || !graphic.raycastTarget || InHint(rtr))
                     continue;
                 Vector3 p = rtr.InverseTransformPoint(world);
                 if (rtr.rect.Contains(new Vector2(p.x, p.y)))

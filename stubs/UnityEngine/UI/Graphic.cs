@@ -14,6 +14,7 @@ namespace UnityEngine.UI
         public virtual Material material { get => m_Material ?? defaultGraphicMaterial; set { m_Material = value; SetMaterialDirty(); } }
         public virtual Material materialForRendering => material;
         public virtual Color color { get => m_Color; set { m_Color = value; SetVerticesDirty(); } }
+        public virtual bool raycastTarget { get; set; } = true;     // false: the pointer goes through it
         public RectTransform rectTransform => transform as RectTransform;
         public CanvasRenderer canvasRenderer => m_Renderer ??= GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
 
