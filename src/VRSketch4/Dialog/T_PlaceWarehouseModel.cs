@@ -26,7 +26,7 @@ namespace VRSketch4.Dialog
             public double[] position;
         }
 
-        protected override void InitializeTool()
+        void Awake()        // the settings dialog's tool: not among the tool box's tools that InitializeAfterLoading sets up
         {
             apply_place_model = KApplyGeometry.Prebuild("Place Model", placeModelPointer != null ? placeModelPointer.gameObject : null);
         }
