@@ -166,7 +166,6 @@ namespace VRSketch4
             }
             string[] names = command.names ?? new string[0];
             srcmat.display_name = names.Length > 0 ? names[0] : (command.name ?? "");
-            srcmat.external_file_name = names.Length > 1 && names[1] != "" ? names[1] : null;
             if (v.Length >= 4)
             {
                 srcmat.width_meters = (float)(v[2] * QCommand.INCH);
