@@ -5,7 +5,7 @@
 //   press|release left|right BUTTON     trigger, grip, a, b, menu or stick (OVRInput)
 //   stick left|right x y                the thumbstick
 //   click PATH                          the EventSystem's part: pointer enter, down, up, click, exit on a UI object
-//   show                                what the user sees: dialogs, texts on the controllers, the tool
+//   show                                what the user sees: dialogs, texts on the controllers, the tool, what is drawn
 //   # ...                               a comment
 // The program's log prints as it goes.  After the script: --data DIR keeps Application.persistentDataPath (the settings)
 // in DIR; without it, the program starts fresh in a temporary folder.
@@ -219,6 +219,11 @@ namespace VRSketch4.Example
             else
                 foreach (var ctrl in Baroque.GetControllers())
                     Console.WriteLine($"  tool {(ctrl.index == 0 ? "left" : "right")}: {tsel.GetGrayTool(ctrl).toolName}");
+            // the meshes that the last frame drew with Graphics.DrawMesh*, by material
+            var drawn = Graphics.drawnInFrame.GroupBy(d => (d.material?.name, d.instanced)).Select(g =>
+                $"{g.Key.name} ({g.Sum(d => d.count)} {(g.Key.instanced ? "instances" : "meshes")})");
+            if (drawn.Any())
+                Console.WriteLine("  drawn: " + string.Join(", ", drawn));
         }
 
         static string Join(IEnumerable<string> items, string sep) => string.Join(sep, items.Where(t => !string.IsNullOrEmpty(t)));

@@ -8,7 +8,8 @@
 //   PlayerLoop.Quit()                                              - OnApplicationQuit, then every object destroyed, PlayerPrefs saved
 //   Resources.root, Application.persistentDataPath                 - settable folders
 // A frame: pending scene load; Start of new scripts; FixedUpdate; WaitForFixedUpdate coroutines; Update;
-// the other coroutines (null, WaitForSeconds(Realtime), a Coroutine, a WWW); LateUpdate; the Destroy calls of the frame.
+// the other coroutines (null, WaitForSeconds(Realtime), a Coroutine, a WWW); LateUpdate; before each enabled camera
+// renders, OnPreCull to the scripts of its object (Graphics.drawnInFrame lists what the frame drew); the Destroy calls.
 // An exception thrown by a script's message is logged (Debug.LogException) and the loop goes on.
 using System;
 using System.Collections;
@@ -34,6 +35,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.time = (float)(Time.frameCount / 60.0);
+            Graphics.drawnInFrame.Clear();
             SceneManagement.SceneManager.LoadPending();
             for (int pass = 0; pass < 100 && behaviours.ToArray().Count(Start) > 0; pass++) { }
             Each("FixedUpdate");
@@ -41,6 +43,9 @@ namespace UnityEngine
             Each("Update");
             Resume(false);
             Each("LateUpdate");
+            foreach (var cam in Object.FindObjectsOfType<Camera>())
+                if (cam.enabled)
+                    foreach (var b in cam.GetComponents<MonoBehaviour>()) if (b.on && !b.destroyed) Send(b, "OnPreCull");
             foreach (var d in timedDestroy.ToArray())
                 if (d.time <= Time.time + 1e-4f) { timedDestroy.Remove(d); Object.Destroy(d.obj); }
             for (int pass = 0; pass < 100 && toDestroy.Count > 0; pass++)

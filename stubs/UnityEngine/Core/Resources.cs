@@ -17,7 +17,7 @@
 //                                 the GameObject, its Transform or its component of the field's type
 //                                 (add "type": "Full.Type.Name" to pick another component),
 //   {"asset": "Folder/Name"}      another file, through Resources.Load (a prefab's component for a component field),
-//   {"blank": true}               a blank placeholder of the field's type (missing art: Material, Mesh, Texture2D,
+//   {"blank": true}               a blank placeholder of the field's type, named after the field (missing art: Material, Mesh, Texture2D,
 //                                 Sprite, Shader, AudioClip); {"blank": "UnityEngine.Texture2D"} names the type,
 //   {field: value, ...}           a [Serializable] class or struct; a UnityEvent holds the calls set in the editor:
 //                                 {"m_PersistentCalls": [{"m_Target": {"ref": ...}, "m_MethodName": "...", "m_IntArgument": 1}]}.
@@ -109,8 +109,8 @@ namespace UnityEngine
                 {
                     var f = t.GetField(p.Name, All);
                     var pr = f == null ? t.GetProperty(p.Name, All) : null;
-                    if (f != null) f.SetValue(o, Value(p.Value, f.FieldType, root));
-                    else if (pr != null && pr.CanWrite) pr.SetValue(o, Value(p.Value, pr.PropertyType, root));
+                    if (f != null) f.SetValue(o, Value(p.Value, f.FieldType, root, p.Name));
+                    else if (pr != null && pr.CanWrite) pr.SetValue(o, Value(p.Value, pr.PropertyType, root, p.Name));
                     else continue;
                     set = true;
                 }
@@ -118,7 +118,7 @@ namespace UnityEngine
             }
         }
 
-        static object Value(JsonElement v, Type t, GameObject root)
+        static object Value(JsonElement v, Type t, GameObject root, string field = "")
         {
             switch (v.ValueKind)
             {
@@ -144,7 +144,11 @@ namespace UnityEngine
                 return Pick(r.GetString() == "" ? root : root?.tr.Find(r.GetString())?.gameObject, Pt());
             if (v.TryGetProperty("asset", out var a)) return Pick(Load(a.GetString()), Pt());
             if (v.TryGetProperty("blank", out var b))
-                return Activator.CreateInstance(b.ValueKind == JsonValueKind.String ? TypeOf(b.GetString()) : t, true);
+            {
+                var blank = Activator.CreateInstance(b.ValueKind == JsonValueKind.String ? TypeOf(b.GetString()) : t, true);
+                if (blank is Object bo) bo.name = field;        // named after the field, as the art's file would name it
+                return blank;
+            }
             var o = Activator.CreateInstance(t, true);
             Fill(o, v, root);
             return o;

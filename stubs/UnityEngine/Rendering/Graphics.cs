@@ -1,4 +1,4 @@
-// Plain stand-in for the Unity engine: drawing calls draw nothing; render settings are kept.
+// Plain stand-in for the Unity engine: drawing calls draw nothing (the meshes given are listed); render settings are kept.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -8,16 +8,22 @@ namespace UnityEngine
 
     public static class Graphics
     {
+        // what DrawMesh and DrawMeshInstanced were given in the frame (the player loop starts a new list each frame)
+        public static readonly System.Collections.Generic.List<(Mesh mesh, Material material, int count, bool instanced)> drawnInFrame = new();
+
         public static void Blit(Texture source, RenderTexture dest) { }
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
             Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
-            MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true) { }
+            MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true) =>
+            drawnInFrame.Add((mesh, material, 1, false));
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
-            MaterialPropertyBlock properties, bool castShadows, bool receiveShadows, bool useLightProbes = true) { }
+            MaterialPropertyBlock properties, bool castShadows, bool receiveShadows, bool useLightProbes = true) =>
+            drawnInFrame.Add((mesh, material, 1, false));
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count,
             MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true,
-            int layer = 0, Camera camera = null) { }
+            int layer = 0, Camera camera = null) =>
+            drawnInFrame.Add((mesh, material, count, true));
     }
 
     public static class GL
