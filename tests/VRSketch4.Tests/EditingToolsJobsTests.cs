@@ -100,7 +100,7 @@ namespace VRSketch4.Tests
                 return d.SelectMany(BitConverter.GetBytes).ToArray();
             }
 
-            void Send(JsonObject o, byte[] raw = null)
+            public void Send(JsonObject o, byte[] raw = null)
             {
                 if (raw != null)
                     o["rawlength"] = raw.Length;
