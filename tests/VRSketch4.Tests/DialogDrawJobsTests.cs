@@ -35,10 +35,11 @@ namespace VRSketch4.Tests
                 // textured (flags 1): the second name is the texture's file
                 Send("material", new { id = 1, name = "Brick", names = new[] { "Brick", "brick.png" }, v = new double[] { 0x3C50A0, 1, 39.37, 39.37, 1 } });
                 Send("start_update", new { transform = identity, id_list = new[] { 0, GROUP_CDEF }, v = new double[0], history = new string[0], undone_ops = 0 });
+                // the floor, 1 m square at the origin; a group moved by 3 m, turning 0 to 90 degrees around Z (variable 5)
                 Send("setentities", new { id = 0, transform = new double[] { 0, 0, 0, 200, 40, 20 }, v = new double[] { 0 } },
-                     new Entities().Square(FLOOR, 0, 0, 1).AnimatedGroup(GROUP, GROUP_CDEF, 3).Bytes());
+                     new GeometryQueriesTests.Entities().Face(FLOOR, V(0, 1, 0), Square(1)).Instance(GROUP, GROUP_CDEF, V(3, 0, 0), 5, 0, 0, 90).Bytes());
                 Send("setentities", new { id = GROUP_CDEF, transform = new double[] { 0, 0, 0, 20, 20, 0 }, v = new double[] { 0 } },
-                     new Entities().Square(300, 0, 0, 0.5).Bytes());
+                     new GeometryQueriesTests.Entities().Face(300, V(0, 1, 0), Square(0.5)).Bytes());
                 Send("modelcomplete", new { v = new double[] { 0 } });
                 Send("texturescomplete", new { names = new string[0] });
                 Send("setconfig", new { name = "allowed_actions", v = Enumerable.Repeat(1.0, 12).ToArray() });
@@ -51,6 +52,9 @@ namespace VRSketch4.Tests
                 Assert.True(model.geometry != old_geometry && tsel.tools_activated, "the model did not load");
                 su.Frames(30);
             }
+
+            static Vector3d V(double x, double y, double z) => new Vector3d(x, y, z);
+            static Vector3d[] Square(double size) => new[] { V(0, 0, 0), V(size, 0, 0), V(size, 0, size), V(0, 0, size) };
 
             public void Send(string cmd, object fields, byte[] raw = null)
             {
@@ -69,43 +73,6 @@ namespace VRSketch4.Tests
                     System.Threading.Thread.Sleep(1);
                 }
             }
-        }
-
-        // SketchUp's binary entities (QEntity.cs): inches, Z up
-        sealed class Entities
-        {
-            readonly List<double> data = new List<double>();
-            int next_edge = 1000;
-
-            void Add(int type_flags, int id, params double[] entries)
-            {
-                data.Add(type_flags + entries.Length * 2048);
-                data.Add(id);
-                data.AddRange(entries);
-            }
-
-            // a horizontal square (x, z) to (x + size, z + size), meters, facing up
-            public Entities Square(int id, double x, double z, double size)
-            {
-                var corners = new[] { (x, z), (x + size, z), (x + size, z + size), (x, z + size) }.Select(c => new[] { c.Item1 / 0.0254, c.Item2 / 0.0254, 0 }).ToArray();
-                var loop = new List<double> { 4 };
-                for (int i = 0; i < 4; i++)
-                {
-                    Add(1 + 64, next_edge, corners[i].Concat(corners[(i + 1) % 4]).ToArray());
-                    loop.Add(next_edge++);
-                }
-                Add(2, id, new double[] { 0, 0, 1, -1, -1 }.Concat(loop).ToArray());
-                return this;
-            }
-
-            // a group (flags 64: animated, turning 0 to 90 degrees around Z), moved by x meters
-            public Entities AnimatedGroup(int id, int cdef, double x)
-            {
-                Add(3 + 64, id, new double[] { cdef, -1, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, x / 0.0254, 0, 0, 1, 5, 0, 0, 90 });
-                return this;
-            }
-
-            public byte[] Bytes() => data.SelectMany(BitConverter.GetBytes).ToArray();
         }
 
         readonly EditingToolsJobsTests.SketchUpWithFloor su;

@@ -17,7 +17,7 @@ namespace VRSketch4.Tests
         const int FLOOR = 100, WALL = 101, GROUP_FACE = 300, GROUP = 200, GROUP_CDEF = 5;
 
         // SketchUp's binary entity data: doubles, points in inches with Z up
-        class Entities
+        internal class Entities
         {
             readonly List<double> data = new List<double>();
             int next_edge_id = 1000;
@@ -50,12 +50,13 @@ namespace VRSketch4.Tests
                 return this;
             }
 
-            public Entities Instance(int id, int cdef_id, Vector3d translation)
+            // with 'animation' (variable, current, minimum, maximum, ...), an animated group
+            public Entities Instance(int id, int cdef_id, Vector3d translation, params double[] animation)
             {
                 var transform = new double[16];
                 transform[0] = transform[5] = transform[10] = transform[15] = 1;
                 Point(translation).ToArray().CopyTo(transform, 12);
-                Add(3, id, new double[] { cdef_id, -1 }.Concat(transform));
+                Add(animation.Length > 0 ? 3 + 64 : 3, id, new double[] { cdef_id, -1 }.Concat(transform).Concat(animation));
                 return this;
             }
 
