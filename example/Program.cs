@@ -436,6 +436,9 @@ namespace VRSketch4.Example
                 Console.WriteLine($"  player: head at {V(head.transform.position)}, colour {Hex(head.brighterColorRenderer?.sharedMaterial?.color)}, " +
                                   $"name tag [{Join(names, " | ")}]");
             }
+            foreach (var hand in UnityEngine.Object.FindObjectsOfType<O_Hand>())
+                Console.WriteLine($"  player's hand: {(hand.isRightHand ? "right" : "left")} at {V(hand.transform.position)}, " +
+                                  $"colour {Hex(hand.brighterColorRenderer?.sharedMaterial?.color)}");
             var notes = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.name.StartsWith("Note Lines ") && f.sharedMesh != null)
                                                                            .Select(f => $"{Polylines(f.sharedMesh)} {Hex(f.GetComponent<Renderer>().sharedMaterial?.color)}");
             if (notes.Any())
