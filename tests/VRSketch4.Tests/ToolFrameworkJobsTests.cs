@@ -109,8 +109,11 @@ namespace VRSketch4.Tests
             {
                 client.Close();
                 reader.Join(5000);
-                for (int i = 0; i < 10; i++)
-                    Frame();        // NetworkConn: "disconnected"
+                for (int i = 0; i < 500 && SceneLoader.Get<NetworkConn>().IsConnectedForEdits(); i++)
+                {
+                    Thread.Sleep(2);
+                    Frame();        // NetworkConn: "disconnected", once its thread sees the socket closed
+                }
             }
 
             public void Send(object o)
