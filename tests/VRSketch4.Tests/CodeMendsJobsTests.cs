@@ -400,13 +400,6 @@ namespace VRSketch4.Tests
             Assert.True(condition(), "timed out waiting for " + what);
         }
 
-        sealed class Restore : IDisposable
-        {
-            readonly Action undo;
-            public Restore(Action undo) { this.undo = undo; }
-            public void Dispose() => undo();
-        }
-
         // the program as the start leaves it until a model comes: no model, none being loaded, the wait for one
         // running (the start's own ended when an earlier test loaded a model); put back at the end
         static IDisposable WaitingForAModel()
@@ -423,7 +416,7 @@ namespace VRSketch4.Tests
             net.StartCoroutine((IEnumerator)typeof(NetworkConn).GetMethod("InitialDialogBox", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(net, null));
             PlayerLoop.RunFrames(2);
             RunUntil(() => Dialog != null, "the cloud models dialog");
-            return new Restore(() =>
+            return new ToolFrameworkJobsTests.Restore(() =>
             {
                 CloudModelDlg.loading_model_started = true;        // the wait ends
                 PlayerLoop.RunFrames(40);

@@ -263,7 +263,7 @@ namespace VRSketch4.Tests
             });
         }
 
-        sealed class Restore : IDisposable
+        internal sealed class Restore : IDisposable
         {
             readonly Action undo;
             public Restore(Action undo) { this.undo = undo; }

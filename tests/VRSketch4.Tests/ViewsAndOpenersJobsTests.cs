@@ -103,7 +103,7 @@ namespace VRSketch4.Tests
             var before = Toolbox.GetGrayTool(Right);
             Toolbox.ChangeSelectedTool(Right, Icon(name));
             Frames(2);
-            return new Restore(() =>
+            return new ToolFrameworkJobsTests.Restore(() =>
             {
                 PopupDialog.CloseExistingTemporaryDialog();
                 Toolbox.ToolCancel();
@@ -112,13 +112,6 @@ namespace VRSketch4.Tests
                 OVRInput.Reset();
                 Frames(2);
             });
-        }
-
-        sealed class Restore : IDisposable
-        {
-            readonly Action undo;
-            public Restore(Action undo) { this.undo = undo; }
-            public void Dispose() => undo();
         }
 
         // what the program sent to SketchUp since the last call, once 'cmd' is among it
