@@ -145,6 +145,7 @@ namespace VRSketch4.Tests
         static Model LoadModel(SketchUp su, params string[] history)
         {
             var model = SceneLoader.Get<Model>();
+            var old_geometry = model.geometry;
             su.Send(new { cmd = "clearmodel", transform = new double[] { 0, 0, 0, 400, 200, 0 }, v = new double[] { 2, 0, 24 }, id = 150100 });
             su.Send(new { cmd = "materials", names = new string[0], transform = IDENTITY });
             su.Send(new { cmd = "start_update", transform = IDENTITY, id_list = new[] { 0, GROUP_CDEF }, v = new double[0], history, undone_ops = 5 });
@@ -152,7 +153,7 @@ namespace VRSketch4.Tests
             su.Send(new { cmd = "setentities", id = GROUP_CDEF, transform = new double[] { 0, 0, 0, 20, 20, 20 } }, new byte[0]);
             su.Send(new { cmd = "modelcomplete", v = new double[] { 0 } });
             su.Send(new { cmd = "texturescomplete", names = new string[0] });
-            Until(() => model.geometry != null && !SceneLoader.Get<CreateBase>().IsLoadingModel());
+            Until(() => model.geometry != null && model.geometry != old_geometry && !SceneLoader.Get<CreateBase>().IsLoadingModel());
             // the teleport back to the warehouse, after the teleports still going on
             Matrix4x4 last = model.transform.localToWorldMatrix;
             for (int still = 0, i = 0; still < 15 && i < 300; i++)
