@@ -43,6 +43,7 @@ namespace VRSketch4.Tests
                 client.Connect((IPEndPoint)listener.LocalEndpoint);
                 client.ReceiveTimeout = 5000;
                 stream = client.GetStream();
+                var old_geometry = SceneLoader.Get<Model>().geometry;
                 double[] identity = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
                 Send(Cmd("clearmodel", new { transform = new double[6], v = new double[] { 1, 0, 24 }, id = 150100 }));
                 Send(Cmd("materials", new { names = new[] { "Red" }, transform = identity }));
@@ -53,9 +54,10 @@ namespace VRSketch4.Tests
                 Send(Cmd("texturescomplete", new { names = new string[0] }));
                 Send(Cmd("setconfig", new { name = "allowed_actions", v = Enumerable.Repeat(1.0, 12).ToArray() }));
                 var tsel = SceneLoader.Get<ToolSelectionUI>();
-                for (int i = 0; i < 1000 && !tsel.tools_activated; i++)
+                bool Ready() => SceneLoader.Get<Model>().geometry != old_geometry && !SceneLoader.Get<CreateBase>().IsLoadingModel() && tsel.tools_activated;
+                for (int i = 0; i < 1000 && !Ready(); i++)
                     Frames(1);
-                Assert.True(tsel.tools_activated, "the model did not load");
+                Assert.True(Ready(), "the model did not load");
                 Frames(20);
             }
 
