@@ -30,10 +30,13 @@ namespace VRSketch4
         {
             if (owner == null)
                 return false;
+            T_Photo.FetchSavedPosition(owner, out var pos, out var rot);
+            var photo = FindTool<T_Photo>();
+            if (photo != null)
+                photo.AddImageFrameOverlay(owner, pos, rot, dragHighlightMat);     // the icon stays while the hand is on it
             CustomHint(ctrl, "move the camera");
             if (!PressDown(ctrl))
                 return false;
-            T_Photo.FetchSavedPosition(owner, out var pos, out var rot);
             var inv = Quaternion.Inverse(GetRot(ctrl));
             grab_offset = inv * (Vector3)(pos - GetPos(ctrl));
             grab_rot = inv * rot;
