@@ -12,8 +12,8 @@
 //   hands on|off                        the controllers put down (the tracked hands, under the hand anchors) or picked up
 //   pinch left|right on|off             a tracked hand pinches (index and thumb) or points with the index
 //   gesture left|right                  a tracked hand makes the system gesture, for half a second
-//   show                                what the user sees: dialogs, texts on the controllers, the tool, the other players,
-//                                       the note lines, the sounds playing, what is drawn
+//   show                                what the user sees: dialogs, the splash screen, texts on the controllers, the tool,
+//                                       the other players, the note lines, the sounds playing, what is drawn
 //   # ...                               a comment
 // A PATH is as written after the action (several spaces in a row included); "name[N]" is the Nth active child of that
 // name (from 1), e.g. Content/Scene(Clone)[2]/Knob.
@@ -411,6 +411,10 @@ namespace VRSketch4.Example
         {
             foreach (var dlg in UnityEngine.Object.FindObjectsOfType<PopupDialog>())
                 ShowPanel(dlg.GetComponent<PopupMenu>() != null ? "menu" : "dialog", dlg.transform);
+            // the splash screen: the loading panel, the collaboration note, the network speed
+            var splash = UnityEngine.Object.FindObjectOfType<SplashScreen>();
+            if (splash != null && splash.GetComponentsInChildren<Text>().Any(t => !string.IsNullOrEmpty(t.text)))
+                Console.WriteLine($"  splash screen: [{Join(splash.GetComponentsInChildren<Text>().Select(t => t.text), " | ")}]");
             foreach (var ctrl in Baroque.GetControllers())
             {
                 var hints = ctrl.hints.Select((h, i) => h == null ? null : new[] { "trigger", "grip", "stick", "a", "b" }[i] + ": " + h);
