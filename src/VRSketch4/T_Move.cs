@@ -28,6 +28,7 @@ namespace VRSketch4
         int copies;         // 0: move, n: make n copies (menu)
         InputPoint start_ip;
         Vector3d start_point, end_point;
+        Quaternion start_rot;       // the hand when pressed: a section plane also turns with it
         double fixed_distance, current_distance;
         List<GroupGeometry> groups;
         List<SymEdge> edges;
@@ -65,6 +66,7 @@ namespace VRSketch4
             moving_selection = in_selection;
             moving = in_selection ? T_Select.GetUnlockedSelection().ToArray() : new[] { closest };
             start_point = end_point = closest.GetPoint();
+            start_rot = GetRot(ctrl);
             start_ip = new InputPoint(selection);
             start_ip.SetPosition(start_point);
             fixed_distance = current_distance = 0;
@@ -121,7 +123,14 @@ namespace VRSketch4
             OverlayPointer(end_point, GetRot(follow_ctrl));
             current_distance = OverlayDistanceKeypad(other_ctrl, start_point, end_point, fixed_distance != 0, OnNumberTyped);
             DrawMoved(Translation());
-            (moving[0] as T_SectionPlane.SelectSectionPlane)?.MoveHandleDrag(Translation());
+            (moving[0] as T_SectionPlane.SelectSectionPlane)?.MoveHandleDrag(Translation() * Turning(follow_ctrl));
+        }
+
+        Matrix4x4d Turning(Controller ctrl)
+        {
+            /* the hand's turn since the press, about the point grabbed */
+            var turn = Matrix4x4.TRS(start_point, GetRot(ctrl) * Quaternion.Inverse(start_rot), Vector3.one);
+            return (Matrix4x4d)(turn * Matrix4x4.TRS(-(Vector3)start_point, Quaternion.identity, Vector3.one));
         }
 
         Matrix4x4d Translation()

@@ -99,7 +99,7 @@ namespace VRSketch4.Tests
         }
 
         [Fact]
-        public void Move_tool_moves_the_section_plane()
+        public void Move_tool_moves_and_turns_the_section_plane()
         {
             try
             {
@@ -109,6 +109,20 @@ namespace VRSketch4.Tests
                 Assert.Empty(Cmds(got));                                                         // the plane is local
                 Assert.True(T_SectionPlane.ConfirmPickVertex(new Vector3d(0.5, 0.1, 0.5)));      // now cut above 0.2 m
                 Assert.False(T_SectionPlane.ConfirmPickVertex(new Vector3d(0.5, 0.3, 0.5)));
+                WithTool("Move", () =>                                                           // turned a quarter with the hand
+                {
+                    Rig.rightHandAnchor.position = At(0.6f, 0.2f, 0.6f);
+                    su.Frames(3);
+                    Trigger(OVRInput.Controller.RTouch, true);
+                    su.Frames(3);
+                    Rig.rightHandAnchor.SetPositionAndRotation(At(0.6f, 0.2f, 0.8f), Quaternion.Euler(0, 0, 90));
+                    su.Frames(8);
+                    Trigger(OVRInput.Controller.RTouch, false);
+                    Rig.rightHandAnchor.rotation = Quaternion.identity;
+                    return su.Frames(10, settle: true);
+                });
+                Assert.NotEqual(T_SectionPlane.ConfirmPickVertex(new Vector3d(0.5, 0.1, 0.5)),      // now a wall at x = 0.6 m
+                                T_SectionPlane.ConfirmPickVertex(new Vector3d(0.7, 0.1, 0.5)));
             }
             finally
             {
