@@ -417,12 +417,12 @@ namespace VRSketch4.Example
                 var texts = ctrl.GetComponentsInChildren<Text>().Select(t => t.text);
                 Console.WriteLine($"  controller {(ctrl.index == 0 ? "left" : "right")}: hints [{Join(hints, " | ")}] text [{Join(texts, " | ")}]");
             }
-            var tsel = SceneLoader.Get<ToolSelectionUI>();
-            var toolbox = tsel.GetComponentsInChildren<GrayTool>().Select(g => g.toolName).ToArray();
+            var tsel = UnityEngine.Object.FindObjectOfType<ToolSelectionUI>();     // none before "Scene 1" is loaded
+            var toolbox = tsel != null ? tsel.GetComponentsInChildren<GrayTool>().Select(g => g.toolName).ToArray() : new string[0];
             if (toolbox.Length > 0)
                 Console.WriteLine("  tool box: " + string.Join(", ", toolbox) +
                     (tsel.textHint.activeSelf ? "; pointing at " + tsel.textHint.GetComponentInChildren<Text>().text : ""));
-            else if (!tsel.tools_activated)
+            else if (tsel == null || !tsel.tools_activated)
                 Console.WriteLine("  tools: not active (they start with a model from SketchUp)");
             else
                 foreach (var ctrl in Baroque.GetControllers())
