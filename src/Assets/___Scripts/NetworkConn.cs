@@ -97,9 +97,10 @@ namespace VRSketch4
                 yield return new WaitForSeconds(0.25f);
             }
 
-            while (model.geometry == null && !CloudModelDlg.loading_model_started && local_conn == null)
+            while (model.geometry == null && !CloudModelDlg.loading_model_started)
             {
-                CloudModelDlg.AutoShowCloudModel();
+                if (local_conn == null)     // not while a connection is taken: its model is coming
+                    CloudModelDlg.AutoShowCloudModel();
                 yield return new WaitForSeconds(0.5f);
             }
         }
