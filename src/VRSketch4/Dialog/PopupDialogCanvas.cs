@@ -172,7 +172,7 @@ namespace VRSketch4.Dialog
             cursor.hovered = chain;
             cursor.hover_since = Time.unscaledTime;
             foreach (var go in old_chain)
-                if (go && !chain.Contains(go))
+                if (go && go.activeInHierarchy && !chain.Contains(go))     // as ExecuteEvents: not to an object made inactive since
                     foreach (var h in go.GetComponents<IPointerExitHandler>())
                         h.OnPointerExit(cursor.data);
             foreach (var go in chain)
