@@ -138,7 +138,8 @@ namespace VRSketch4
                 return;
             foreach (var ctrl in controllers)
             {
-                if (!ctrl.isReady || ctrl == GetControllerUsingTool() || !(tsel_ui.GetTool(ctrl) is T_Teleport))
+                if (!ctrl.isReady || ctrl == GetControllerUsingTool() || !(tsel_ui.GetTool(ctrl) is T_Teleport)
+                    || LocalTool.FromController(ctrl) != null)      /* in a dialog, the stick scrolls it */
                     continue;
                 int turn = SwipeDetection.TrackController(ctrl) * Dialog.SettingsOptions.GetJoystickTurnAngleOption();
                 if (turn != 0)
