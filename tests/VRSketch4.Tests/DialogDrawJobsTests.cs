@@ -248,6 +248,8 @@ namespace VRSketch4.Tests
         {
             Job(got =>
             {
+                tsel.ChangeSelectedTool(right, ToolBase.FindTool<T_Teleport>().GetComponent<GrayTool>());     // whose stick turns and walks
+                var user = SceneLoader.Get<Model>().transform.localToWorldMatrix;
                 var dlg = PopupDialogsContainer.OpenDialog<SettingsDialog>(right);
                 Frames(got, 3);
                 var page = dlg.ActivatePage<SettingsLayers>();
@@ -272,6 +274,7 @@ namespace VRSketch4.Tests
                 Stick(1, 90);                                           // up, back to the top
                 Assert.Equal("Floor 03", Row());
                 Assert.Equal(1f, list.verticalNormalizedPosition, 4);
+                Assert.Equal(user, SceneLoader.Get<Model>().transform.localToWorldMatrix);     // in the dialog, the stick only scrolls
             });
         }
 
