@@ -13,7 +13,7 @@
 //   pinch left|right on|off             a tracked hand pinches (index and thumb) or points with the index
 //   gesture left|right                  a tracked hand makes the system gesture, for half a second
 //   show                                what the user sees: dialogs, the splash screen, texts on the controllers, the tool,
-//                                       the other players, the note lines, the sounds playing, what is drawn
+//                                       the other players, the note lines, the sounds playing, the fog, what is drawn
 //   # ...                               a comment
 // A PATH is as written after the action (several spaces in a row included); "name[N]" is the Nth active child of that
 // name (from 1), e.g. Content/Scene(Clone)[2]/Knob.
@@ -450,6 +450,9 @@ namespace VRSketch4.Example
             foreach (var source in UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying))
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  sound: {0} at {1:0.00} s, loudest of the last 0.1 s {2:0.000}",
                                                 source.clip.name, source.time, Peak(source)));
+            // the fog, and the sky that takes its colour
+            if (RenderSettings.fog)
+                Console.WriteLine($"  fog: {RenderSettings.fogMode} {Hex(RenderSettings.fogColor)}, sky {Hex(RenderSettings.skybox.GetColor("_Tint"))}");
             // the meshes that the last frame drew with Graphics.DrawMesh*, by material
             var drawn = Graphics.drawnInFrame.GroupBy(d => (d.material?.name, d.instanced)).Select(g =>
                 $"{g.Key.name} ({g.Sum(d => d.count)} {(g.Key.instanced ? "instances" : "meshes")})");
