@@ -803,7 +803,7 @@ namespace VRSketch4.Dialog
             var go_to_show = (value == 0) ? mainHomePanel : mainSkmPanel;
             var go_hide = (prev_active_page == 0) ? mainHomePanel : mainSkmPanel;
             // Move to another StaticPanel
-            var rt = go_to_show.GetComponentInChildren<MaterialBaseContent>().transform;
+            var rt = go_to_show.GetComponentInChildren<MaterialBaseContent>(true).transform;
             var prev_rt = go_hide.GetComponentInChildren<MaterialBaseContent>().transform;
             pages_saved_y[prev_active_page] = prev_rt.localPosition;
             prev_active_page = value;
