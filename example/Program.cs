@@ -13,7 +13,7 @@
 //   pinch left|right on|off             a tracked hand pinches (index and thumb) or points with the index
 //   gesture left|right                  a tracked hand makes the system gesture, for half a second
 //   show                                what the user sees: dialogs, texts on the controllers, the tool, the other players,
-//                                       the note lines, the sounds playing, what is drawn
+//                                       the tutorial stand, the note lines, the sounds playing, what is drawn
 //   # ...                               a comment
 // A PATH is as written after the action (several spaces in a row included); "name[N]" is the Nth active child of that
 // name (from 1), e.g. Content/Scene(Clone)[2]/Knob.
@@ -102,6 +102,9 @@ namespace VRSketch4.Example
 
         static Controller Right => Baroque.GetControllers()[1];
 
+        // where the right controller stays while it points (a menu reads the controller at each frame), else null
+        public static Vector3? Held => pointed != null ? Centre(pointed) : (Vector3?)null;
+
         // an active object by its path, as GameObject.Find does; "name[N]" is the Nth active child of that name (from 1)
         public static GameObject Find(string path)
         {
@@ -184,11 +187,15 @@ namespace VRSketch4.Example
             var pressed = Handler<IPointerDownHandler>(go);
             Execute<IPointerDownHandler>(pressed, h => h.OnPointerDown(data));
             if (slider != null && slider.IsActive() && slider.IsInteractable())
-                slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+            {
+                float number = float.Parse(value, CultureInfo.InvariantCulture);
+                Safely(() => slider.value = number);        // a listener's exception is logged, as by the EventSystem
+            }
             if (dropdown != null && dropdown.IsActive() && dropdown.IsInteractable())
             {
                 int option = dropdown.options.FindIndex(o => o.text == value);
-                dropdown.value = option >= 0 ? option : int.Parse(value);
+                option = option >= 0 ? option : int.Parse(value);
+                Safely(() => dropdown.value = option);
             }
             Execute<IPointerUpHandler>(pressed, h => h.OnPointerUp(data));
             Point(null);
@@ -361,7 +368,7 @@ namespace VRSketch4.Example
             {
                 rig.centerEyeAnchor.SetPositionAndRotation(poses["head"].pos, poses["head"].rot);
                 rig.leftHandAnchor.SetPositionAndRotation(poses["left"].pos, poses["left"].rot);
-                rig.rightHandAnchor.SetPositionAndRotation(poses["right"].pos, poses["right"].rot);
+                rig.rightHandAnchor.SetPositionAndRotation(Pointer.Held ?? poses["right"].pos, poses["right"].rot);
                 foreach (var hand in rig.GetComponentsInChildren<OVRHand>())
                     Track(hand, hand.HandType == OVRHand.Hand.HandLeft ? OVRInput.Controller.LTouch : OVRInput.Controller.RTouch);
             }
@@ -439,6 +446,8 @@ namespace VRSketch4.Example
             foreach (var hand in UnityEngine.Object.FindObjectsOfType<O_Hand>())
                 Console.WriteLine($"  player's hand: {(hand.isRightHand ? "right" : "left")} at {V(hand.transform.position)}, " +
                                   $"colour {Hex(hand.brighterColorRenderer?.sharedMaterial?.color)}");
+            foreach (var stand in UnityEngine.Object.FindObjectsOfType<VRSketchTutorial.TutorialStand>())
+                Console.WriteLine($"  tutorial stand at {V(stand.transform.position)}: text [{stand.lessonText?.text}]");
             var notes = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.name.StartsWith("Note Lines ") && f.sharedMesh != null)
                                                                            .Select(f => $"{Polylines(f.sharedMesh)} {Hex(f.GetComponent<Renderer>().sharedMaterial?.color)}");
             if (notes.Any())
