@@ -20,12 +20,6 @@ namespace BAPointCloudRenderer.CloudController
             lock (files)
                 files[folder + "/" + file_name] = data;
         }
-
-        public bool TryGetFile(string folder, string file_name, out byte[] data)
-        {
-            lock (files)
-                return files.TryGetValue(folder + "/" + file_name, out data);
-        }
     }
 
     public class PointCloudLoader : MonoBehaviour
