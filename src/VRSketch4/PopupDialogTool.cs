@@ -19,15 +19,11 @@ namespace VRSketch4
 
         public override bool IsEditTool() { return false; }
 
+        // the dialog in front, whose local tool the controller has
         static PopupDialogCanvas FindCanvas(Controller ctrl)
         {
-            foreach (var col in LocalTool.FindColliders(ctrl.position))
-            {
-                var pdc = col.GetComponentInParent<PopupDialogCanvas>();
-                if (pdc != null)
-                    return pdc;
-            }
-            return null;
+            var local_tool = LocalTool.FromController(ctrl);
+            return local_tool != null ? local_tool.GetComponentInParent<PopupDialogCanvas>() : null;
         }
 
         static void MoveInto(Controller ctrl, PopupDialogCanvas pdc)

@@ -279,6 +279,30 @@ namespace VRSketch4.Tests
         }
 
         [Fact]
+        public void File_dialog_in_front_of_the_settings_dialog_takes_the_controller_s_stick_and_trigger()
+        {
+            var got = Job(got =>
+            {
+                var dlg = PopupDialogsContainer.OpenDialog<SettingsDialog>(right);
+                Frames(got, 3);
+                hand.position = dlg.ActivatePage<SettingsRendering>().transform.Find("SkyboxImage").position;
+                Trigger(got);                                           // "Skybox image": the file dialog, 3 cm in front
+                Op(got, "list_files");
+                var names = Enumerable.Range(1, 14).SelectMany(i => new[] { "", $"/pictures/sky{i:00}.png", $"sky{i:00}.png" }).ToArray();
+                su.Send(JsonSerializer.SerializeToNode(new { cmd = "list_files", history = new[] { "c", "/pictures", "pictures" }, names }).AsObject());
+                Frames(got, 5);
+                var files = PopupDialogsContainer.GetDialog<FileOpenDialog>().filesRtr.GetComponentInParent<ScrollRect>();
+                hand.position = files.transform.position;               // within 3.5 cm of both dialogs
+                Frames(got, 3);
+                OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, new Vector2(0, -1));
+                Frames(got, 60);
+                OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, Vector2.zero);
+                Trigger(got);
+            });
+            Assert.Equal("skybox:/pictures/sky07.png", (string)Op(got, "get_file")["name"]);       // a lower row, not sky02
+        }
+
+        [Fact]
         public void Animation_tool_draws_the_box_around_the_clickable_group()
         {
             Job(got =>
