@@ -47,8 +47,9 @@ namespace VRSketch4
 
         void OpenVideo()
         {
-            video = new VideoReader();
-            video.Open("tutorial video", new MemoryStream(video_data), stand.videoStage);
+            var new_video = new VideoReader();
+            new_video.Open("tutorial video", new MemoryStream(video_data), stand.videoStage);
+            video = new_video;      /* kept only once it opened, as NetworkConn.OpenVideo */
         }
 
         void FixedUpdate()
