@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -142,11 +143,13 @@ namespace VRSketch4.Tests
         }
 
         // what the extension sends for a model, to the end of the textures; then the flush makes it loaded
-        static Model LoadModel(SketchUp su, params string[] history)
+        static Model LoadModel(SketchUp su, params string[] history) => LoadModel(su, false, history);
+
+        static Model LoadModel(SketchUp su, bool tutorial, params string[] history)
         {
             var model = SceneLoader.Get<Model>();
             var old_geometry = model.geometry;
-            su.Send(new { cmd = "clearmodel", transform = new double[] { 0, 0, 0, 400, 200, 0 }, v = new double[] { 2, 0, 24 }, id = 150100 });
+            su.Send(new { cmd = "clearmodel", transform = new double[] { 0, 0, 0, 400, 200, 0 }, v = new double[] { 2, tutorial ? 1 : 0, 24 }, id = 150100 });
             su.Send(new { cmd = "materials", names = new string[0], transform = IDENTITY });
             su.Send(new { cmd = "start_update", transform = IDENTITY, id_list = new[] { 0, GROUP_CDEF }, v = new double[0], history, undone_ops = 5 });
             su.Send(new { cmd = "setentities", id = 0 }, TopLevel());
@@ -473,6 +476,85 @@ namespace VRSketch4.Tests
                 conn.StopVideo();
                 head.position = head_position;
                 System.IO.File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void A_tutorial_video_that_is_not_a_video_is_refused_once_and_a_good_one_replays_again_and_again()
+        {
+            using var su = new SketchUp();
+            var lessons = SceneLoader.Get<NetworkConn>().lessonManager;
+            var video = typeof(LessonManager1).GetField("video", BindingFlags.Instance | BindingFlags.NonPublic);
+            var errors = new ConcurrentQueue<string>();
+            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception) errors.Enqueue(message); };
+            Application.logMessageReceived += log;
+            try
+            {
+                LoadModel(su, true, "");
+                su.Send(new { cmd = "start_tutorial_video" }, Encoding.ASCII.GetBytes("not a VR Sketch video, only text"));
+                Until(() => !errors.IsEmpty);
+                Frames(150);                                               // past the 2 s pause before a replay
+                Assert.Equal(new[] { "IOException: Not a VRSketch video file: tutorial video" }, errors);
+                Assert.NotNull(UnityEngine.Object.FindObjectOfType<VRSketchTutorial.TutorialStand>());
+
+                su.Send(new { cmd = "start_tutorial_video" }, Encoding.ASCII.GetBytes("VR-1.0v\n"));     // a video without frames
+                Until(() => video.GetValue(lessons) != null);
+                for (int replay = 0; replay < 2; replay++)
+                {
+                    var playing = video.GetValue(lessons);
+                    Until(() => video.GetValue(lessons) != playing, 150);
+                }
+                Assert.Single(errors);
+            }
+            finally
+            {
+                Application.logMessageReceived -= log;
+                lessons.StopTutorial();
+            }
+        }
+
+        [Fact]
+        public void A_tutorial_model_shows_the_lesson_walks_not_with_the_stick_and_a_teleport_hides_the_lesson()
+        {
+            using var su = new SketchUp();
+            var rig = UnityEngine.Object.FindObjectOfType<OVRCameraRig>();
+            var right = BaroqueUI.Baroque.GetControllers()[1];
+            var tsel = SceneLoader.Get<ToolSelectionUI>();
+            var tool = tsel.GetGrayTool(right);
+            var movement = typeof(SettingsOptions).GetField("option_continuous_movement", BindingFlags.Static | BindingFlags.NonPublic);
+            var movement_before = movement.GetValue(null);
+            movement.SetValue(null, null);                                 // not chosen yet, as at the start
+            try
+            {
+                var model = LoadModel(su, true, "");
+                su.Send(new { cmd = "teleport", v = new double[] { 20, 0, 60, 0, 1, 0, 0, 1 } });    // over the triangle
+                Until(() => TableauChanger.currentTableau == TableauChanger.Tableau.Outside);
+                Frames(30);
+                su.Send(new { cmd = "start_tutorial", id = 0 });
+                Until(() => UnityEngine.Object.FindObjectOfType<VRSketchTutorial.TutorialStand>() != null);
+                tsel.ChangeSelectedTool(right, ToolBase.FindTool<T_Teleport>().GetComponent<GrayTool>());
+                rig.rightHandAnchor.SetPositionAndRotation(new Vector3(0.2f, 1.2f, 0.3f), Quaternion.Euler(60, 0, 0));
+                Frames(30);
+
+                Vector3 position = model.transform.position;
+                OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, new Vector2(0, 1));
+                Frames(30);
+                OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, Vector2.zero);
+                Assert.Equal(position, model.transform.position);          // no continuous movement in a tutorial
+
+                OVRInput.SetButton(OVRInput.Button.PrimaryIndexTrigger, OVRInput.Controller.RTouch, true);
+                Frames(30);                                                // the arc, on the ground ahead
+                OVRInput.SetButton(OVRInput.Button.PrimaryIndexTrigger, OVRInput.Controller.RTouch, false);
+                Until(() => UnityEngine.Object.FindObjectOfType<VRSketchTutorial.TutorialStand>() == null);
+                Assert.NotEqual(position, model.transform.position);
+            }
+            finally
+            {
+                OVRInput.Reset();
+                tsel.ToolCancel();
+                tsel.ChangeSelectedTool(right, tool);
+                movement.SetValue(null, movement_before);
+                SceneLoader.Get<NetworkConn>().lessonManager.StopTutorial();
             }
         }
 
