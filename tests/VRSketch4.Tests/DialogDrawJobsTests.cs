@@ -121,6 +121,15 @@ namespace VRSketch4.Tests
             Frames(got, 5);
         }
 
+        // the right stick held up (y > 0) or down for 'frames', then let go
+        void Stick(List<JsonObject> got, float y, int frames)
+        {
+            OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, new Vector2(0, y));
+            Frames(got, frames);
+            OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, Vector2.zero);
+            Frames(got, 2);
+        }
+
         // the EventSystem's click on a menu item or a key
         static void Click(Component c)
         {
@@ -257,21 +266,14 @@ namespace VRSketch4.Tests
                 var list = page.contentRtr.GetComponentInParent<ScrollRect>();
                 // the row under the controller shows its knob
                 string Row() => Enumerable.Range(0, page.contentRtr.childCount).Select(page.contentRtr.GetChild).Single(row => row.Find("Knob")?.gameObject.activeSelf == true).GetComponentInChildren<Text>().text;
-                void Stick(float y, int frames)
-                {
-                    OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, new Vector2(0, y));
-                    Frames(got, frames);
-                    OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, Vector2.zero);
-                    Frames(got, 2);
-                }
                 hand.position = list.transform.position;
                 Frames(got, 3);
                 Assert.Equal("Floor 03", Row());
                 Assert.Equal(1f, list.verticalNormalizedPosition, 4);
-                Stick(-1, 30);                                          // down for half a second: 20 cm of the list
+                Stick(got, -1, 30);                                        // down for half a second: 20 cm of the list
                 Assert.Equal("Floor 08", Row());
                 Assert.InRange(list.verticalNormalizedPosition, 0.6f, 0.8f);
-                Stick(1, 90);                                           // up, back to the top
+                Stick(got, 1, 90);                                         // up, back to the top
                 Assert.Equal("Floor 03", Row());
                 Assert.Equal(1f, list.verticalNormalizedPosition, 4);
                 Assert.Equal(user, SceneLoader.Get<Model>().transform.localToWorldMatrix);     // in the dialog, the stick only scrolls
@@ -294,9 +296,7 @@ namespace VRSketch4.Tests
                 var files = PopupDialogsContainer.GetDialog<FileOpenDialog>().filesRtr.GetComponentInParent<ScrollRect>();
                 hand.position = files.transform.position;               // within 3.5 cm of both dialogs
                 Frames(got, 3);
-                OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, new Vector2(0, -1));
-                Frames(got, 60);
-                OVRInput.SetAxis(OVRInput.Axis2D.PrimaryThumbstick, OVRInput.Controller.RTouch, Vector2.zero);
+                Stick(got, -1, 60);
                 Trigger(got);
             });
             Assert.Equal("skybox:/pictures/sky07.png", (string)Op(got, "get_file")["name"]);       // a lower row, not sky02

@@ -479,6 +479,9 @@ namespace VRSketch4.Tests
             }
         }
 
+        // the lesson's stand, while it shows
+        static VRSketchTutorial.TutorialStand Stand() => UnityEngine.Object.FindObjectOfType<VRSketchTutorial.TutorialStand>();
+
         [Fact]
         public void A_tutorial_video_that_is_not_a_video_is_refused_once_and_a_good_one_replays_again_and_again()
         {
@@ -495,7 +498,7 @@ namespace VRSketch4.Tests
                 Until(() => !errors.IsEmpty);
                 Frames(150);                                               // past the 2 s pause before a replay
                 Assert.Equal(new[] { "IOException: Not a VRSketch video file: tutorial video" }, errors);
-                Assert.NotNull(UnityEngine.Object.FindObjectOfType<VRSketchTutorial.TutorialStand>());
+                Assert.NotNull(Stand());
 
                 su.Send(new { cmd = "start_tutorial_video" }, Encoding.ASCII.GetBytes("VR-1.0v\n"));     // a video without frames
                 Until(() => video.GetValue(lessons) != null);
@@ -531,7 +534,7 @@ namespace VRSketch4.Tests
                 Until(() => TableauChanger.currentTableau == TableauChanger.Tableau.Outside);
                 Frames(30);
                 su.Send(new { cmd = "start_tutorial", id = 0 });
-                Until(() => UnityEngine.Object.FindObjectOfType<VRSketchTutorial.TutorialStand>() != null);
+                Until(() => Stand() != null);
                 tsel.ChangeSelectedTool(right, ToolBase.FindTool<T_Teleport>().GetComponent<GrayTool>());
                 rig.rightHandAnchor.SetPositionAndRotation(new Vector3(0.2f, 1.2f, 0.3f), Quaternion.Euler(60, 0, 0));
                 Frames(30);
@@ -545,7 +548,7 @@ namespace VRSketch4.Tests
                 OVRInput.SetButton(OVRInput.Button.PrimaryIndexTrigger, OVRInput.Controller.RTouch, true);
                 Frames(30);                                                // the arc, on the ground ahead
                 OVRInput.SetButton(OVRInput.Button.PrimaryIndexTrigger, OVRInput.Controller.RTouch, false);
-                Until(() => UnityEngine.Object.FindObjectOfType<VRSketchTutorial.TutorialStand>() == null);
+                Until(() => Stand() == null);
                 Assert.NotEqual(position, model.transform.position);
             }
             finally
