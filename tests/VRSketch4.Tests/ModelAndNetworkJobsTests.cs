@@ -546,7 +546,7 @@ namespace VRSketch4.Tests
                 Assert.Equal(position, model.transform.position);          // no continuous movement in a tutorial
 
                 OVRInput.SetButton(OVRInput.Button.PrimaryIndexTrigger, OVRInput.Controller.RTouch, true);
-                Frames(30);                                                // the arc, on the ground ahead
+                Until(() => SceneLoader.Get<Teleporter>().GetCurrentOverlay() != null, 1000);    // the arc lands on the ground ahead
                 OVRInput.SetButton(OVRInput.Button.PrimaryIndexTrigger, OVRInput.Controller.RTouch, false);
                 Until(() => Stand() == null);
                 Assert.NotEqual(position, model.transform.position);
