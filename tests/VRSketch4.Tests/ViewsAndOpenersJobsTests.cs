@@ -405,6 +405,32 @@ namespace VRSketch4.Tests
         }
 
         [Fact]
+        public void Layers_page_of_a_model_without_layers_offers_to_add_one()
+        {
+            CloseDialogs();
+            var model = SceneLoader.Get<Model>();
+            var saved_layers = model.all_layers;
+            string saved_notes_layer = SettingsLayers.current_notes_layer_name;
+            try
+            {
+                sketchup.Send(new { cmd = "layers", names = new string[0], id_list = new int[0] });
+                RunUntil(() => model.all_layers != null && model.all_layers.Length == 0, "no layers");
+                var dlg = PopupDialogsContainer.OpenDialog<SettingsDialog>(Right);
+                Frame();
+                var page = dlg.ActivatePage<SettingsLayers>();
+                Assert.Empty(page.contentRtr.GetComponentsInChildren<Toggle>());
+                Assert.True(page.contentRtr.GetComponentsInChildren<Button>().Single().interactable);      // "add layer"
+            }
+            finally
+            {
+                CloseDialogs();
+                model.all_layers = saved_layers;
+                SettingsLayers.current_notes_layer_name = saved_notes_layer;
+                Frame();
+            }
+        }
+
+        [Fact]
         public void Layers_page_Visible_box_pointed_at_hides_the_layer_in_SketchUp()
         {
             CloseDialogs();

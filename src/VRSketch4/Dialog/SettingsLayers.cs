@@ -39,10 +39,11 @@ namespace VRSketch4.Dialog
             contentRtr.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(content_height, scroll_height));
 
             float y = -marginTop;
-            Model.Layer[] sorted_all_layers = new Model.Layer[all_layers.Length];
-            all_layers.CopyTo(sorted_all_layers, 0);
+            Model.Layer[] sorted_all_layers = new Model.Layer[layer_number];
+            all_layers?.CopyTo(sorted_all_layers, 0);
 
-            Array.Sort(sorted_all_layers, 1, sorted_all_layers.Length - 1, Comparer<Model.Layer>.Create((l1, l2) => String.Compare(l1.name, l2.name, StringComparison.CurrentCultureIgnoreCase)));
+            if (layer_number > 1)
+                Array.Sort(sorted_all_layers, 1, sorted_all_layers.Length - 1, Comparer<Model.Layer>.Create((l1, l2) => String.Compare(l1.name, l2.name, StringComparison.CurrentCultureIgnoreCase)));
 
             bool first = true;
 
