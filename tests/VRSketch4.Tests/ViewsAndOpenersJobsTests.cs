@@ -144,7 +144,7 @@ namespace VRSketch4.Tests
         static JsonElement Op(List<JsonElement> got, string cmd) => got.Last(o => o.GetProperty("cmd").GetString() == cmd);
 
         // the cloud server's end on 127.0.0.1: the warehouse's suggestions and pages of 8 models, searched by name
-        // among 'models'; a WebSocket (a session) gets {"cmd":"welcome","id":1}; the paths asked are kept
+        // among 'models', each with a thumbnail from the base; a WebSocket (a session) gets {"cmd":"welcome","id":1}; the paths asked are kept
         sealed class CloudPeer : IDisposable
         {
             readonly System.Net.HttpListener http = new System.Net.HttpListener();
@@ -195,7 +195,7 @@ namespace VRSketch4.Tests
                 var found = models.Where(m => m.Contains(q));
                 string body = ctx.Request.Url.AbsolutePath == "/warehouse/suggest" ? string.Join("\n", found.Take(3))
                     : JsonSerializer.Serialize(new { models = found.Skip(8 * int.Parse(ctx.Request.QueryString["page"] ?? "0")).Take(8)
-                                                                   .Select(m => new { id = m, name = m, author = "tester", size = 1000 }) });
+                                                                   .Select(m => new { id = m, name = m, author = "tester", size = 1000, thumbnail = "thumbs/" + m.Replace(' ', '-') + ".png" }) });
                 var bytes = System.Text.Encoding.UTF8.GetBytes(body);
                 ctx.Response.OutputStream.Write(bytes);
                 ctx.Response.Close();
@@ -509,6 +509,7 @@ namespace VRSketch4.Tests
                 RunUntil(() => Results().Length == 8, "the first page");
                 Assert.Equal("chair 1", Results()[0]);
                 Assert.Contains(cloud.paths, p => p == "/warehouse/search?q=chair&page=0");
+                RunUntil(() => cloud.paths.Contains("/thumbs/chair-1.png"), "the thumbnail, from the server's base");
                 // below the 8 results, out of the page until the list scrolls: the EventSystem's click
                 page.contentRtr.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == "load more")
                     .OnPointerClick(new UnityEngine.EventSystems.PointerEventData());

@@ -72,7 +72,8 @@ namespace VRSketch4.Dialog
                                                    model_size = jm.size };
                     list.Add(mdl);
                     if (!string.IsNullOrEmpty(jm.thumbnail))
-                        GetBytes(jm.thumbnail.Contains("://") ? jm.thumbnail : BaseUrl() + jm.thumbnail.TrimStart('/'),
+                        GetBytes(jm.thumbnail.Contains("://") ? jm.thumbnail :
+                                 SceneLoader.Get<NetworkConn>().cloud_base_url.TrimEnd('/') + "/" + jm.thumbnail.TrimStart('/'),
                                  mdl.SetThumbnail, _ => { });
                 }
                 AddModels(list);
