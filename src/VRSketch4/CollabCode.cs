@@ -31,6 +31,7 @@ namespace VRSketch4
 
         void KeyPressed(string key)
         {
+            int old_length = code.Length;
             if (key == "Backspace")
             {
                 if (code.Length > 0)
@@ -39,7 +40,7 @@ namespace VRSketch4
             else if (key.Length == 1 && char.IsDigit(key[0]) && code.Length < CODE_LENGTH)
                 code += key;
             ShowCode();
-            if (code.Length == CODE_LENGTH)
+            if (code.Length == CODE_LENGTH && old_length < CODE_LENGTH)     // not again for a key that changes nothing
                 Join();
         }
 

@@ -540,6 +540,10 @@ namespace VRSketch4.Tests
                 Assert.Equal("123 456 789", note.codeText.text);
                 RunUntil(() => note.statusText.text == "connected", "the session");
                 Assert.Contains(cloud.paths, p => p.StartsWith("/collab/123456789?name="));
+                // a digit more on the note's full code changes nothing: the session goes on
+                note.keysRoot.Find("5").GetComponent<Button>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData());
+                Assert.Equal(("123 456 789", "connected"), (note.codeText.text, note.statusText.text));
+                Assert.Single(cloud.paths, p => p.StartsWith("/collab/"));
                 var speed = SceneLoader.Get<SplashScreen>().GetComponentInChildren<DownloadPanel>();
                 RunUntil(() => speed.text.text.StartsWith("network speed: "), "the network speed");
             }
