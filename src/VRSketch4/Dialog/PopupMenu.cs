@@ -39,9 +39,13 @@ namespace VRSketch4.Dialog
                                      bool allow_late_bind = false, Transform parent = null)
         {
             var menu = Instantiate(SceneLoader.Get<ToolSelectionUI>().popupMenuPrefab);
-            var dlg = menu.GetComponent<PopupDialog>() ?? menu.gameObject.AddComponent<PopupDialog>();
+            var dlg = menu.GetComponent<PopupDialog>();
+            if (dlg == null)        // not '??': Unity's missing component is a "fake null" object
+                dlg = menu.gameObject.AddComponent<PopupDialog>();
             dlg.SetTemporary();
-            menu.canvas = menu.GetComponent<PopupDialogCanvas>() ?? menu.gameObject.AddComponent<PopupDialogCanvas>();
+            menu.canvas = menu.GetComponent<PopupDialogCanvas>();
+            if (menu.canvas == null)
+                menu.canvas = menu.gameObject.AddComponent<PopupDialogCanvas>();
             menu.ctrl = ctrl;
             menu.allow_late_bind = allow_late_bind;
             menu.Build(items.ToList(), align_y);
@@ -78,7 +82,9 @@ namespace VRSketch4.Dialog
             quad.vertices = new[] { new Vector3(-width / 2, y, 0f), new Vector3(-width / 2, top, 0f),
                                     new Vector3(width / 2, top, 0f), new Vector3(width / 2, y, 0f) };
             quad.triangles = new[] { 0, 1, 2, 0, 2, 3 };
-            var collider = GetComponent<MeshCollider>() ?? gameObject.AddComponent<MeshCollider>();
+            var collider = GetComponent<MeshCollider>();
+            if (collider == null)
+                collider = gameObject.AddComponent<MeshCollider>();
             collider.sharedMesh = quad;
         }
 
