@@ -187,19 +187,25 @@ namespace VRSketch4.Example
             var data = Data(go);
             var pressed = Handler<IPointerDownHandler>(go);
             Execute<IPointerDownHandler>(pressed, h => h.OnPointerDown(data));
-            if (slider != null && slider.IsActive() && slider.IsInteractable())
+            try
             {
-                float number = float.Parse(value, CultureInfo.InvariantCulture);
-                Safely(() => slider.value = number);        // a listener's exception is logged, as by the EventSystem
+                if (slider != null && slider.IsActive() && slider.IsInteractable())
+                {
+                    float number = float.Parse(value, CultureInfo.InvariantCulture);
+                    Safely(() => slider.value = number);        // a listener's exception is logged, as by the EventSystem
+                }
+                if (dropdown != null && dropdown.IsActive() && dropdown.IsInteractable())
+                {
+                    int option = dropdown.options.FindIndex(o => o.text == value);
+                    option = option >= 0 ? option : int.Parse(value);
+                    Safely(() => dropdown.value = option);
+                }
             }
-            if (dropdown != null && dropdown.IsActive() && dropdown.IsInteractable())
+            finally         // a VALUE that is not a number is reported, and the pointer is released all the same
             {
-                int option = dropdown.options.FindIndex(o => o.text == value);
-                option = option >= 0 ? option : int.Parse(value);
-                Safely(() => dropdown.value = option);
+                Execute<IPointerUpHandler>(pressed, h => h.OnPointerUp(data));
+                Point(null);
             }
-            Execute<IPointerUpHandler>(pressed, h => h.OnPointerUp(data));
-            Point(null);
         }
 
         // the system keyboard: the text of the focused input field, then the end of the edit

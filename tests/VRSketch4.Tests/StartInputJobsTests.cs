@@ -45,5 +45,25 @@ namespace VRSketch4.Tests
                 PlayerLoop.RunFrames(2);
             }
         }
+
+        [Fact]
+        public void A_set_whose_value_is_not_a_number_is_refused_and_the_pointer_let_go()
+        {
+            var dlg = PopupDialogsContainer.OpenDialog<SettingsDialog>(null);
+            try
+            {
+                PlayerLoop.RunFrame();
+                Pointer.Click(Pointer.Find("Settings/Canvas/Tabs/Options"));
+                Assert.Throws<System.FormatException>(() => Pointer.Set(Pointer.Find("Settings/Canvas/Pages/Options/Quality"), "abc"));
+                Assert.Null(Pointer.Held);      // the right controller is not pinned to the slider
+                Assert.Throws<System.FormatException>(() => Pointer.Set(Pointer.Find("Settings/Canvas/Pages/Options/TurnAngle"), "xyz"));
+                Assert.Null(Pointer.Held);
+            }
+            finally
+            {
+                dlg.GetComponent<PopupDialog>().DoCloseDialog();
+                PlayerLoop.RunFrames(2);
+            }
+        }
     }
 }
