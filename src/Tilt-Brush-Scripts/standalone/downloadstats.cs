@@ -14,9 +14,13 @@ namespace VRSketch4 {
                 int now = (int)realtimeSinceStartup;
                 if (now != previous_time) {
                     lock (this) {
-                        previous_second_measure = current_second_measure;
-                        current_second_measure = value;
-                        previous_time = now;
+                        if (now == previous_time) {     // another thread already started this second
+                            current_second_measure += value;
+                        } else {
+                            previous_second_measure = current_second_measure;
+                            current_second_measure = value;
+                            previous_time = now;
+                        }
                     }
                 } else {
                     if (value != 0) {
