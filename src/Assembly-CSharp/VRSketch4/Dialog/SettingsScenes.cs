@@ -123,6 +123,7 @@ namespace VRSketch4.Dialog
 
 
 			var rotateWorld = transform.Find("RotateWorld").GetComponent<Toggle>();
+			rotateWorld.onValueChanged.RemoveAllListeners();
 			rotateWorld.isOn = GetOptionRotateWorld();
 			rotateWorld.onValueChanged.AddListener(SetOptionRotateWorld);
 
