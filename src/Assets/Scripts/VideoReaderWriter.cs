@@ -49,8 +49,10 @@ public class VideoReader : VideoReaderWriter {
         this.filename = filename;
         reader = new BinaryReader(stream);
         byte[] header = reader.ReadBytes(HEADER.Length);
-        if (!HEADER.SequenceEqual(header))
+        if (!HEADER.SequenceEqual(header)) {
+            reader.Close();
             throw new IOException("Not a VRSketch video file: " + filename);
+        }
         serialize_vr_tools = new SerializeVRTools(parent);
         ctrl_buttons = null;
         current_scale = 1.0f;
