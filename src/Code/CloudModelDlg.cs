@@ -424,6 +424,7 @@ namespace VRSketch4.Standalone
             }
             else
                 url_error = www.error;
+            www.Dispose();
 
             www_coro = null;
             RefreshDialog();
@@ -441,6 +442,7 @@ namespace VRSketch4.Standalone
             yield return www1;
             short_code_expiry = -1;
             string url_error = www1.error ?? "";
+            www1.Dispose();
 
             statusBarText.text = url_error;
         }

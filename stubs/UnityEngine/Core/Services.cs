@@ -64,9 +64,11 @@ namespace UnityEngine
     }
 
     // A real HTTP GET, started by the constructor; a coroutine that yields it waits until it is done.
-    public class WWW
+    // Dispose stops the request if it is still going.
+    public class WWW : IDisposable
     {
         static readonly HttpClient http = new();
+        readonly System.Threading.CancellationTokenSource cancel = new();
         volatile bool done;
         byte[] data = new byte[0];
         string err;
@@ -77,7 +79,7 @@ namespace UnityEngine
             {
                 try
                 {
-                    using var r = await http.GetAsync(url);
+                    using var r = await http.GetAsync(url, cancel.Token);
                     data = await r.Content.ReadAsByteArrayAsync();
                     if (!r.IsSuccessStatusCode) err = $"{(int)r.StatusCode} {r.ReasonPhrase}";
                 }
@@ -90,6 +92,7 @@ namespace UnityEngine
         public string error => err;
         public byte[] bytes => data;
         public string text => Encoding.UTF8.GetString(data);
+        public void Dispose() => cancel.Cancel();
     }
 }
 
