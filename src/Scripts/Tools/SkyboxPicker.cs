@@ -12,6 +12,7 @@ namespace VRSketch4 {
 
         static Material default_skybox_material;
         static Color? uniform_color;
+        static Material uniform_skybox_material;
 
         static Material overridden_skybox_material;
         static string custom_skybox_filename;
@@ -27,7 +28,9 @@ namespace VRSketch4 {
                 RenderSettings.skybox = overridden_skybox_material;
             }
             else if (uniform_color != null) {
-                Material m = new Material(default_skybox_material.shader);
+                if (uniform_skybox_material != null)
+                    UnityEngine.Object.Destroy(uniform_skybox_material);
+                Material m = uniform_skybox_material = new Material(default_skybox_material.shader);
                 m.SetColor("_Tint", uniform_color.Value);
                 RenderSettings.skybox = m;
             }
@@ -75,6 +78,7 @@ namespace VRSketch4 {
                 var tex = overridden_skybox_material.GetTexture("_MainTex");
                 if (tex)
                     UnityEngine.Object.Destroy(tex);
+                UnityEngine.Object.Destroy(overridden_skybox_material);
                 overridden_skybox_material = null;
             }
         }
@@ -105,8 +109,10 @@ namespace VRSketch4 {
             catch {
                 success = false;
             }
-            if (!success || (newTex.width <= 8 && newTex.height <= 8))
+            if (!success || (newTex.width <= 8 && newTex.height <= 8)) {
+                UnityEngine.Object.Destroy(newTex);
                 return false;
+            }
 
             custom_skybox_filename = filename;
             FreeSkybox();
