@@ -93,7 +93,6 @@ namespace VRSketch4.Standalone
             {
                 if (ws != null)
                     SceneLoader.OneShotEvent(CloudModelDlg.ShowConnectionError);
-                ws = null;
             }
 
             Shutdown();
