@@ -231,7 +231,9 @@ namespace VRSketch4.Dialog
                 first_page = 0;
             }
             clip_reader.StartPlaying(first_page, num_pages);
-            StartCoroutine(_AudioWavePlaying(first_page));
+            if (sb_pos_changing != null)
+                StopCoroutine(sb_pos_changing);
+            sb_pos_changing = StartCoroutine(_AudioWavePlaying(first_page));
         }
 
         bool PreventRecordingIfDSoundRunningToo()
