@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -423,6 +424,27 @@ namespace VRSketch4.Tests
             activate(end_time);
             Assert.Equal(2, reports.Count);      // FOO and the syntax error, not the unused branch
             Assert.Equal(new double[] { 1, 6, 7, 8 }, new[] { "x", "y", "z", "rotx" }.Select(k => cells[k].value));
+        }
+
+        [Fact]
+        public void Attributes_with_a_decimal_point_read_the_same_in_a_locale_with_a_decimal_comma()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                var door = Group(null, "_name", "Door", "onclick", "ANIMATE(RotZ, 0, 90)", "rotz", "0",
+                                 "w", "2.5", "x", "0", "_x_formula", "RotZ/90 + W");
+                var reports = new List<string>();
+                var cells = Click(door, reports, out var activate, out double end_time);
+                activate(end_time);
+                Assert.Equal(3.5, cells["x"].value, 9);
+                Assert.Empty(reports);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

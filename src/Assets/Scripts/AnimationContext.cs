@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace VRSketch4.DynComp {
@@ -39,7 +40,7 @@ namespace VRSketch4.DynComp {
             }
             foreach (var anim in animations) { // read initial state
                 var state_attr = GetAttr(anim.cell.component.ggeom, "_onclick_state" + (anim.index+1));
-                int.TryParse(state_attr, out anim.initial_state);
+                int.TryParse(state_attr, NumberStyles.Integer, CultureInfo.InvariantCulture, out anim.initial_state);
             }
 
             var onclick_cells = new HashSet<Cell>(animations.Select(anim => anim.cell));
@@ -295,7 +296,7 @@ namespace VRSketch4.DynComp {
             
             // numerical attributes -> variables
             foreach (var kv in EnumAttrs(ggeom)) {
-                if (double.TryParse(kv.Value, out var val)) {
+                if (double.TryParse(kv.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var val)) {
                     var normed = Parser.Normalize(kv.Key);
                     var cell = new Cell {
                         component = dyncomp,
