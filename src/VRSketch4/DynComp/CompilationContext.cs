@@ -161,6 +161,7 @@ namespace VRSketch4.DynComp {
                 if (comp == null) throw new AnimationError("no component '" + target.component + "'");
                 // an attribute that is not set yet starts at 0
                 cell = new Cell { component = comp, name = target.name };
+                if (comp.variables == null) comp.variables = new Dictionary<string, Cell>();
                 comp.variables[target.name] = cell;
             }
 
