@@ -82,7 +82,7 @@ namespace VRSketch4 {
             }
 
             // find the Scene/Model and put the Model_ inside
-            var model = Get<Model>();
+            var model = prefabs_model.Count > 0 ? Get<Model>() : null;
             foreach (var x in prefabs_model)
                 x.transform.SetParent(model.transform);
 
