@@ -1693,7 +1693,7 @@ namespace VRSketch4
                         prev_select = closest;
                         stick_to_subspace = closest.GetSubspace();
                     }
-                    else if(BaroqueUI.Timed.time >= end_time)
+                    else if(end_time.seconds > 0 && BaroqueUI.Timed.time >= end_time)
                     {
                         /* Create the InputPoint. */
                         var ip = new InputPoint(selection);

@@ -299,6 +299,35 @@ namespace VRSketch4.Tests
         }
 
         [Fact]
+        public void PushPull_s_sticky_hint_on_a_face_makes_no_input_point_there_while_the_left_hand_s_pencil_hovers()
+        {
+            Controller left = Baroque.GetControllers()[0];
+            GrayTool left_before = tsel.GetGrayTool(left);
+            Transform left_hand = UnityEngine.Object.FindObjectOfType<OVRCameraRig>().leftHandAnchor;
+            Vector3 left_position = left_hand.position;
+            var selection = SceneLoader.Get<Selection>();
+            try
+            {
+                tsel.ChangeSelectedTool(left, Tool("Pencil"));
+                left_hand.position = At(0.5f, 3f, 0.5f);        // in the air, nothing to infer from
+                WithTool("PushPull", () =>
+                {
+                    selection.ClearInputPoints();
+                    Aim(At(0.5f, 0.002f, 0.5f), "push/pull");
+                    var got = su.Frames(30);                    // half a second on the face
+                    Assert.Empty(selection.input_points);
+                    return got;
+                });
+            }
+            finally
+            {
+                left_hand.position = left_position;
+                tsel.ChangeSelectedTool(left, left_before);
+                su.Frames(2);
+            }
+        }
+
+        [Fact]
         public void Move_moves_the_touched_face_by_the_hand_s_motion()
         {
             var got = WithTool("Move", () => Stroke(At(0.3f, 0.002f, 0.7f), At(0.2f, 0.002f, 0.75f), At(0.1f, 0.002f, 0.8f)));
