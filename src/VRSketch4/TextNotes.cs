@@ -7,7 +7,7 @@ using BaroqueUI;
 namespace VRSketch4
 {
     // The labels of the model's SketchUp texts (when the "text labels" option is on): one
-    // TextNoteDisplay per text, at its place in the model, turned to the head and of a constant
+    // TextNoteDisplay per text at each of its places in the model, turned to the head and of a constant
     // size, with a sphere collider to pick it and its leader line as a mesh.  The labels follow
     // the model's texts by themselves (checked twice a second) or at once by UpdateTextNotes().
     public class TextNotes : MonoBehaviour
@@ -22,6 +22,7 @@ namespace VRSketch4
         public static event Action text_notes_updated;
 
         readonly Dictionary<int, TextNoteDisplay> displays = new Dictionary<int, TextNoteDisplay>();
+        readonly List<TextNoteDisplay> labels = new List<TextNoteDisplay>();    // all of them; 'displays' keeps one per text
         readonly List<GameObject> leaders = new List<GameObject>();
         readonly List<TextDefinition> shown = new List<TextDefinition>();
         readonly Dictionary<TextNoteDisplay, int> highlighted = new Dictionary<TextNoteDisplay, int>();
@@ -82,12 +83,13 @@ namespace VRSketch4
 
         void Rebuild(List<(TextDefinition tdef, Matrix4x4d matrix)> found)
         {
-            foreach (var dpy in displays.Values)
+            foreach (var dpy in labels)
                 if (dpy)
                     Destroy(dpy.gameObject);
             foreach (var leader in leaders)
                 Destroy(leader);
             displays.Clear();
+            labels.Clear();
             leaders.Clear();
             shown.Clear();
             highlighted.Clear();
@@ -111,6 +113,7 @@ namespace VRSketch4
                 if (dpy.GetComponentInChildren<Collider>() == null)
                     dpy.gameObject.AddComponent<SphereCollider>().radius = pickRadius / labelScale;
                 displays[tdef.entity_id] = dpy;
+                labels.Add(dpy);
 
                 if (tdef.style != TextDefinition.Style.NoLeader)
                     leaders.Add(MakeLeader(model_tr, dpy.d_textpivot, matrix.MultiplyPoint(tdef.v1)));
@@ -150,7 +153,7 @@ namespace VRSketch4
             if (displays.Count == 0)
                 return;
             Transform head = Baroque.GetHeadTransform();
-            foreach (var dpy in displays.Values)
+            foreach (var dpy in labels)
             {
                 if (!dpy)
                     continue;

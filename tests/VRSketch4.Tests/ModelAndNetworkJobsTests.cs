@@ -584,6 +584,30 @@ namespace VRSketch4.Tests
         }
 
         [Fact]
+        public void The_text_of_a_component_instanced_twice_has_a_label_at_each_instance_until_the_next_model()
+        {
+            using var su = new SketchUp();
+            LoadModel(su, "");
+            // a second instance of the definition, 100 inches further, and a text in the definition
+            var translation = (double[])IDENTITY.Clone();
+            translation[12] = 100;
+            su.Send(new { cmd = "start_update", transform = IDENTITY, id_list = new[] { 0, GROUP_CDEF }, v = new double[0], history = new string[0] });
+            var second = Entity(3, GROUP + 1, new double[] { GROUP_CDEF, -1 }.Concat(translation).ToArray());
+            su.Send(new { cmd = "setentities", id = 0 }, TopLevel().Concat(second.SelectMany(BitConverter.GetBytes)).ToArray());
+            su.Send(new { cmd = "setentities", id = GROUP_CDEF, transform = new double[] { 0, 0, 0, 20, 20, 20 } },
+                    Entity(5, 300, 5, 5, 5, 5, 5, 5, 2, 'H', 'i').SelectMany(BitConverter.GetBytes).ToArray());
+            su.Send(new { cmd = "updatecomplete" });
+            var notes = SceneLoader.Get<TextNotes>();
+            Until(() => UnityEngine.Object.FindObjectsOfType<TextNoteDisplay>().Length == 2);
+            var labels = UnityEngine.Object.FindObjectsOfType<TextNoteDisplay>();
+            Assert.Equal(90 * 0.0254, Math.Abs(labels[0].d_textpivot.x - labels[1].d_textpivot.x), 6);
+            Assert.All(labels, d => Assert.Equal(notes.labelScale, d.transform.lossyScale.y, 6));     // both placed
+
+            LoadModel(su, "");
+            Until(() => UnityEngine.Object.FindObjectsOfType<TextNoteDisplay>().Length == 0);
+        }
+
+        [Fact]
         public void The_headset_answers_the_desktop_discovery_datagram_on_the_same_port()
         {
             SceneFixture.EnsureStarted();
