@@ -333,9 +333,13 @@ public class LargeSketch : MonoBehaviour
             go.name = "batch " + (data.key.srcmat?.name ?? "edges") + " " + data.key.visibility;
             go.transform.SetParent(transform, false);
             Model.SetNoTransform(go.transform);
-            mf = go.GetComponent<MeshFilter>() ?? go.AddComponent<MeshFilter>();
+            mf = go.GetComponent<MeshFilter>();
+            if (mf == null)
+                mf = go.AddComponent<MeshFilter>();
             mf.sharedMesh = new Mesh { name = go.name };
-            var renderer = go.GetComponent<MeshRenderer>() ?? go.AddComponent<MeshRenderer>();
+            var renderer = go.GetComponent<MeshRenderer>();
+            if (renderer == null)
+                renderer = go.AddComponent<MeshRenderer>();
             renderer.sharedMaterials = BatchMaterials(data.key);
             batch_objects[data.key] = mf;
         }

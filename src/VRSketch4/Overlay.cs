@@ -120,12 +120,14 @@ namespace VRSketch4
         // the MeshFilter and MeshRenderer of this object, added if the prefab has none
         protected MeshFilter EnsureFilter()
         {
-            return GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
+            var filter = GetComponent<MeshFilter>();
+            return filter != null ? filter : gameObject.AddComponent<MeshFilter>();
         }
 
         protected MeshRenderer EnsureRenderer()
         {
-            return GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+            var renderer = GetComponent<MeshRenderer>();
+            return renderer != null ? renderer : gameObject.AddComponent<MeshRenderer>();
         }
     }
 }
