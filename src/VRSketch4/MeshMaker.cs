@@ -30,6 +30,7 @@ namespace VRSketch4
                 if (ref_plane is AffineSpace.WholeSpace)
                 {
                     int num_points_mod3 = points.Count % 3;
+                    points = new List<Vector3>(points);     // the caller's list stays as it was
                     if (num_points_mod3 == 1 || num_points_mod3 == 2)
                         points.Add(points[0]);
                     if (num_points_mod3 == 1)

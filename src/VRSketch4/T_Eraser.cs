@@ -266,6 +266,10 @@ namespace VRSketch4
                 note_erase = null;
             }
 
+            if (original_selection != null) {
+                selection.ClearSelection();
+                selection.currently_selected.AddRange(original_selection);
+            }
             original_selection = null;
         }
 

@@ -1395,6 +1395,7 @@ namespace VRSketch4
                     {
                         case UPDATEBVH_DONE:
                             splash_screen.Th_BVHTreeComplete();
+                            num_groups_processed = 0;
                             break;
                         case UPDATEBVH_FINISH:
                             return;

@@ -22,15 +22,15 @@ namespace VRSketch4 {
 			Vector3[] verts = m.vertices;
 
 			var edges = new List<int>();
-			var found = new HashSet<int>();
+			var found = new HashSet<long>();
 
 			for (int i = 0; i < tris.Length; i++) {
 				EdgeIndices(tris, i, out int j1, out int j2);
-				found.Add((j1 << 16) + j2);
+				found.Add(((long)j1 << 32) + j2);
 			}
 			for (int i = 0; i < tris.Length; i++) {
 				EdgeIndices(tris, i, out int j1, out int j2);
-				if (!found.Contains((j2 << 16) + j1)) {
+				if (!found.Contains(((long)j2 << 32) + j1)) {
 					edges.Add(j1);
 					edges.Add(j2);
 				}

@@ -663,7 +663,7 @@ public class Teleporter : MonoBehaviour
             if (face_alpha < 0.95f)
             {
                 float cosine = (0.5f - face_alpha) * (1 / 0.45f);
-                if (cosine > Vector3.Dot(projectileVelocity.normalized, n))
+                if (cosine > Vector3.Dot(velocity.normalized, n))
                     return Mathf.Infinity;
             }
             return t;
