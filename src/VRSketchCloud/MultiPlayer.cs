@@ -115,18 +115,18 @@ namespace VRSketchCloud
 
 			float model_size = model_tr.localScale.y;
 
-			VRSketch4.QuestHands.AddEntry1 aa = (object_id, p, q) =>
+			VRSketch4.QuestHands.AddEntry1 add_entry = (object_id, p, q) =>
 			{
 				_bbuild.AddFloat(object_id);
 				_bbuild.AddVector3(model_tr.InverseTransformPoint(p));
 				_bbuild.AddVector3((model_rot_inv * q).eulerAngles);
 			};
 
-			System.Action<int, Transform, float> ab = (object_id, tr, br) =>
+			System.Action<int, Transform, float> add_transform = (object_id, tr, br) =>
 			{
 				if (br > 0f)
 					object_id |= 256;   // hack: reserve this bit in object_id to mean br>0
-				aa(object_id, tr.position, tr.rotation);
+				add_entry(object_id, tr.position, tr.rotation);
 				if (br > 0f)
 					_bbuild.AddFloat(br);
 			};
@@ -139,7 +139,7 @@ namespace VRSketchCloud
 
 			float emitted_amplitude = DSoundNetwork.GetEmittedSoundAmplitude();
 
-			ab(OID_HEADSET, Baroque.GetHeadTransform(), emitted_amplitude);
+			add_transform(OID_HEADSET, Baroque.GetHeadTransform(), emitted_amplitude);
 
 
 			Controller[] controllers = Baroque.GetControllers();
@@ -160,11 +160,11 @@ namespace VRSketchCloud
 					if (ctrl.triggerPressed) brightness = 0.6f;
 					if (ctrl.gripPressed) brightness += 0.3f;
 
-					ab(ctrl_oid, ctrl.transform, brightness);
+					add_transform(ctrl_oid, ctrl.transform, brightness);
 				}
 				else if (ctrl.handMode != null)
 				{
-					SceneLoader.Get<QuestHands>().RecordExtraPositionUpdate(ctrl, _bbuild, aa);
+					SceneLoader.Get<QuestHands>().RecordExtraPositionUpdate(ctrl, _bbuild, add_entry);
 				}
 			}
 
@@ -174,7 +174,7 @@ namespace VRSketchCloud
 			{
 				bool beam_shown = arc.floor_point.HasValue;
 
-				aa(OID_TELEPORT_BEAM | ((beam_shown ? 9 : 6) << 8),
+				add_entry(OID_TELEPORT_BEAM | ((beam_shown ? 9 : 6) << 8),
 					arc.startPos, Quaternion.identity);
 				_bbuild.AddVector3(model_tr.InverseTransformVector(arc.projectileVelocity));
 				_bbuild.AddVector3(new Vector3(
