@@ -424,8 +424,7 @@ namespace VRSketchCloud
 			static Color32 UInt2Col(uint raw)
 			{
 				uint a = raw >> 24;
-				var col32 = new Color32((byte)(raw >> 16), (byte)(raw >> 8), (byte)raw, (byte)a);
-				return col32;
+				return new Color32((byte)(raw >> 16), (byte)(raw >> 8), (byte)raw, (byte)a);
 			}
 
 			public Color NextColor()
