@@ -374,8 +374,8 @@ namespace VRSketch4.Standalone
         {
             if (Dialog.PopupDialogsContainer.GetDialog<CloudModelDlg>() != null)
                 return;
-            CloudModelDlg model = Dialog.PopupDialogsContainer.OpenDialog<CloudModelDlg>(null);
-            foreach (var btn in model.GetComponentsInChildren<Button>())
+            CloudModelDlg dlg = Dialog.PopupDialogsContainer.OpenDialog<CloudModelDlg>(null);
+            foreach (var btn in dlg.GetComponentsInChildren<Button>())
                 if (btn.gameObject.name == "Close")
                     btn.gameObject.SetActive(false);
         }
