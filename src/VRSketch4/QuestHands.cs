@@ -203,8 +203,8 @@ namespace VRSketch4 {
             if (hand == null || !TryGetHand(ctrl, out var h) || h.PointerPose == null) return;
             int hand_code;
             switch (((OVRSkeleton.IOVRSkeletonDataProvider)hand).GetSkeletonType()) {
-            case OVRSkeleton.SkeletonType.HandLeft:   hand_code = 5; break;
-            case OVRSkeleton.SkeletonType.HandRight:  hand_code = 6; break;
+            case OVRSkeleton.SkeletonType.HandLeft:   hand_code = VRSketchCloud.MultiPlayer.OID_HAND_LEFT; break;
+            case OVRSkeleton.SkeletonType.HandRight:  hand_code = VRSketchCloud.MultiPlayer.OID_HAND_RIGHT; break;
             default: return;
             }
             OVRSkeleton skeleton = hand.GetComponent<OVRSkeleton>();
