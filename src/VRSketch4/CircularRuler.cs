@@ -137,7 +137,7 @@ namespace VRSketch4 {
         /* in space coords */
         public static float OverlayRuler(Vector3d center,
                                          RulerOrientation orientation,
-                                         float real_radius = 0.075f /*in meters*/,
+                                         float real_radius = DEFAULT_SIZE /*in meters*/,
                                          int mesh_variant = 0,
                                          Color? forced_color = null)
         {
