@@ -375,7 +375,7 @@ namespace VRSketchCloud
 				Color32 raw_col;
 				if (mat == null)
 				{
-					raw_col = new Color32(255, 255, 255, alpha: 0);
+					raw_col = new Color32(255, 255, 255, a: 0);
 				}
 				else if (mat.shader == SceneLoader.Get<VRSketch4.Selection>().silhouetteShader)
 				{

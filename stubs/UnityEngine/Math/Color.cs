@@ -51,8 +51,7 @@ namespace UnityEngine
     public struct Color32
     {
         public byte r, g, b, a;
-        // The fourth parameter is named as MultiPlayer.cs calls it ("alpha:").
-        public Color32(byte r, byte g, byte b, byte alpha) { this.r = r; this.g = g; this.b = b; a = alpha; }
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
         static byte B(float f) => (byte)MathF.Round(Mathf.Clamp01(f) * 255);
         public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
