@@ -634,7 +634,7 @@ namespace VRSketch4
                 return;
 
             /* compute the new loc center and half sizes and halt the tool */
-            bool local = (locally_selected == null);
+            bool scaling_selection = (locally_selected == null);
             var currently_selected = locally_selected ?? T_Select.GetUnlockedSelection().ToArray();
 
 
@@ -665,7 +665,7 @@ namespace VRSketch4
                 BlinkingWhileWaitingOverlay(trans);
 
             msgs.Add(new T_Move.KMove { delta = KApplyGeometry.Matrix16a(trans) });
-            msgs.Add(local ? apply_scale.KeepSelected : apply_scale);
+            msgs.Add(scaling_selection ? apply_scale.KeepSelected : apply_scale);
 
             ExecuteOp.ExecuteOperations(msgs, ExecuteOp.BlinkSelected.Ignore);
         }
