@@ -118,11 +118,11 @@ namespace VRSketch4
                     return false;
                 }
 
-                bool newctrl = detect_triple_click == ctrl;
+                bool triple_click = detect_triple_click == ctrl;
                 detect_triple_click = ctrl;
                 if (wait_for_possible_double_click is SelectOnFace)
                 {
-                    T_Select.SelectAdjacents(new List<Select> { wait_for_possible_double_click }, newctrl);
+                    T_Select.SelectAdjacents(new List<Select> { wait_for_possible_double_click }, triple_click);
                     drag_inactive_pointer = plusPointer;
                     return true;
                 }
