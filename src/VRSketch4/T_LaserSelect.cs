@@ -52,7 +52,7 @@ namespace VRSketch4
                     pointer = minusPointer;
                     mat = cantApplyMat;
                 }
-                dist = model.transform.InverseTransformVector(LaserFinder.RayDirection(ctrl) * 15).magnitude;
+                dist = model.transform.InverseTransformVector(LaserFinder.RayDirection(ctrl) * LaserFinder.MISS_RAY_DISTANCE).magnitude;
                 found = false;
             }
 
