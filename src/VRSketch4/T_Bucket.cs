@@ -502,7 +502,7 @@ namespace VRSketch4
                 {
                     closest = null;
                     pickerMat = cantApplyMat;
-                    ray_length = model.transform.InverseTransformVector(LaserFinder.RayDirection(ctrl) * 15).magnitude;
+                    ray_length = model.transform.InverseTransformVector(LaserFinder.RayDirection(ctrl) * LaserFinder.MISS_RAY_DISTANCE).magnitude;
                     hit = false;
                 }
             }
