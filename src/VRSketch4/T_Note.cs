@@ -272,17 +272,17 @@ namespace VRSketch4
 				Destroy(this.gameObject);
 
 				NoteLines notelines = SceneLoader.Get<NoteLines>();
-				QNoteLine key = notelines.AddNewNoteLine(
+				QNoteLine qnl = notelines.AddNewNoteLine(
 					KApplyGeometry.ColRGB(this.drawing_color), pts
 				);
 
 				var operations_list = new List<object>() {
-						new KSetNote(key),
+						new KSetNote(qnl),
 						this.t_note.apply_draw_note,
 					};
 				bool accepted = this.t_note.ExecuteNoteOperation(operations_list);
 				if(!accepted)
-					notelines.HideNoteLine(key);
+					notelines.HideNoteLine(qnl);
 			}
 		}
 
