@@ -420,7 +420,7 @@ namespace VRSketch4
              * First, compute the edge of a face that is closest to arc_center.
              */
             SymEdge? result_edge = null;
-            double result_sqdist = mindist;
+            double result_face_dist = mindist;
             FaceGeometry result_face = null;
 
             Vector3d vcenter = arc_center - arc_start_or_end;
@@ -462,9 +462,9 @@ namespace VRSketch4
                     var plane = face.GetLocalPlane();
                     Vector3d pvec = Vector3d.Project(vcenter, plane.normal);
                     double dist = Vector3d.Distance(vcenter, pvec);
-                    if (dist < result_sqdist)
+                    if (dist < result_face_dist)
                     {
-                        result_sqdist = dist;
+                        result_face_dist = dist;
                         result_face = face;
                     }
                 }
