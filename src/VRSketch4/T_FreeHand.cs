@@ -36,9 +36,9 @@ namespace VRSketch4
             Vector3 vctrl_pos = ctrl_pos;
             Vector3d face_normal = Vector3d.zero;
             float best_sqrdist = float.PositiveInfinity;
-            var n = closest.GetAbstractGeometries(recursive_from_group: true);
-            if (n != null)
-                foreach (var geom in n)
+            var geoms = closest.GetAbstractGeometries(recursive_from_group: true);
+            if (geoms != null)
+                foreach (var geom in geoms)
                 {
                     if (geom is FaceGeometry face_geom)
                     {
