@@ -569,7 +569,7 @@ namespace VRSketch4
 
                     foreach (var kv in all_largesketches)
                     {
-                        var pair = kv.Key;
+                        var largesketch = kv.Key;
                         var list_geom_id = kv.Value;
                         var go = new GameObject("sub");
                         go.transform.SetParent(target_transform, false);
@@ -578,7 +578,7 @@ namespace VRSketch4
                         go.transform.localRotation = m.ExtractRotation();
                         go.transform.localScale = m.ExtractScale();
                         var largesketch1 = go.AddComponent<global::LargeSketch>();
-                        pair.ExtractSketch(largesketch1, list_geom_id);
+                        largesketch.ExtractSketch(largesketch1, list_geom_id);
                     }
 
                     ToolBase.lock_temp_hidden = true;
