@@ -348,9 +348,7 @@ namespace VRSketch4
                         if (!seen.Add(subgroup.cdef))    /* seen earlier already: ignore */
                             continue;
 
-                        var gdef = subgroup;
-
-                        if (DynComp.AnimationContext.GroupIsClickable(gdef))
+                        if (DynComp.AnimationContext.GroupIsClickable(subgroup))
                             animated_cdefs.Add(subgroup.cdef);
                         else
                             todo.Add(subgroup.cdef);
