@@ -676,7 +676,7 @@ namespace VRSketch4
         // ---------- IAnimationParams ----------
         interface IAnimationParams
         {
-            bool HandleDrag(Vector3d vector3d);
+            bool HandleDrag(Vector3d ctrl_position);
             void Accept();
             void Cancel();
             bool AlwaysStopAfterTriggerRelease();
@@ -971,7 +971,7 @@ namespace VRSketch4
             internal Animator[] current_animators;
             internal Action update_action_number;
 
-            bool IAnimationParams.HandleDrag(Vector3d vector3d)
+            bool IAnimationParams.HandleDrag(Vector3d ctrl_position)
             {
                 double t = Timed.time.seconds - start_time.seconds;
                 activate_time.Invoke(t);
