@@ -575,8 +575,8 @@ namespace VRSketch4
                         go.transform.localPosition = m.ExtractPosition();
                         go.transform.localRotation = m.ExtractRotation();
                         go.transform.localScale = m.ExtractScale();
-                        var largesketch1 = go.AddComponent<global::LargeSketch>();
-                        largesketch.ExtractSketch(largesketch1, list_geom_id);
+                        var sub_largesketch = go.AddComponent<global::LargeSketch>();
+                        largesketch.ExtractSketch(sub_largesketch, list_geom_id);
                     }
 
                     ToolBase.lock_temp_hidden = true;
