@@ -104,8 +104,7 @@ public class VideoReader : VideoReaderWriter {
             }
             if (tag == TAG_DISP) {
                 size = ReadFrameSize(4);
-                byte[] data = ReadExactly(size);
-                video_frame = data;
+                video_frame = ReadExactly(size);
 
                 float[] timef = new float[1];
                 Buffer.BlockCopy(video_frame, 0, timef, 0, 4);
