@@ -86,7 +86,7 @@ namespace VRSketch4.DynComp {
             void ParseFormulasInDynComp(GroupGeometry ggeom) {
                 if (!all_parsed_groups.Add(ggeom)) return;
 
-                var comp_cc = (CompilationContext)null;
+                CompilationContext comp_cc = null;
 
                 var dyncomp = GetDynComp(ggeom);
                 foreach (var kv in dyncomp.variables) {
