@@ -391,8 +391,8 @@ namespace VRSketch4.Dialog
             var model = SceneLoader.Get<Model>();
             if (options_follows_sketchup)
             {
-                option_show_edges = !model.allowed_actions[7];
-                option_hide_rest_of_model = model.allowed_actions[6];
+                option_show_edges = !model.allowed_actions[Model.AA_HIDE_EDGES];
+                option_hide_rest_of_model = model.allowed_actions[Model.AA_HIDE_REST_OF_MODEL];
                 option_fog = model.linear_fog_info;
             }
             if (model.geometry != null)
