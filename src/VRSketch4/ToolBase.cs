@@ -1630,9 +1630,9 @@ namespace VRSketch4
             {
                 if(clicking_status == 0)
                 {
-                    if(model.allowed_actions[2])
+                    if(model.allowed_actions[Model.AA_EDITING])
                         touchpad = model.geometry.textures_complete ? "choose tool" : "(loading...)";
-                    if(model.allowed_actions[1])
+                    if(model.allowed_actions[Model.AA_MOVE_ROTATE])
                         grip = "grip/scale";
                 }
                 else if(ch.touchpad_hint != null)
