@@ -564,11 +564,11 @@ namespace VRSketch4
             double mag = normal.magnitude;
             if(mag < EPSILON * EPSILON)
                 return;                                                 // too small
-            Vector3 three = (Vector3)(normal/mag);
+            Vector3 unit_normal = (Vector3)(normal/mag);
             Mesh mesh = OverlayMesh(mat);
             mesh.vertices = new Vector3[]{(Vector3)p1, (Vector3)p2, (Vector3)p3, (Vector3)p4,
                                           (Vector3)p1, (Vector3)p2, (Vector3)p3, (Vector3)p4};
-            mesh.normals = new Vector3[]{three, three, three, three, -three, -three, -three, -three};
+            mesh.normals = new Vector3[]{unit_normal, unit_normal, unit_normal, unit_normal, -unit_normal, -unit_normal, -unit_normal, -unit_normal};
             mesh.uv = new Vector2[]{uv1, uv2, uv3, uv4, uv1, uv2, uv3, uv4};
             mesh.triangles = new int[] { 0,1,2, 0,2,3,  4,6,5, 4,7,6 };
         }
