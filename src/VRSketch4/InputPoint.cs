@@ -333,7 +333,7 @@ namespace VRSketch4 {
 
             color.a = 0.5f;
             ToolBase.OverlayEdge(v_origin, final_position,
-                                 Selection.GetMaterial(color), 0.006f, false, false);
+                                 Selection.GetMaterial(color), ToolBase.THICKER_LINE, false, false);
         }
 
         public bool ContainsInputPoint(InputPoint other)
