@@ -88,7 +88,7 @@ namespace VRSketch4 {
         bool GripPressed(Controller ctrl) {
             return ctrl.gripPressed && ctrl.isReady &&
                    gameObject.activeSelf &&
-                   SceneLoader.Get<Model>().allowed_actions[1];
+                   SceneLoader.Get<Model>().allowed_actions[Model.AA_MOVE_ROTATE];
         }
 
         static public bool ModelIsStraightUp() {
