@@ -19,10 +19,10 @@ namespace VRSketch4 {
                 return;
             lazy_mesh_building_in_progress = true;
 
-            SceneLoader.StartCustomCoroutine(tt());
+            SceneLoader.StartCustomCoroutine(LazyMeshBuilding());
         }
 
-        internal static IEnumerator tt()
+        internal static IEnumerator LazyMeshBuilding()
         {
             yield return null;
 
