@@ -549,8 +549,8 @@ namespace VRSketch4
                     linear_fog_info = new FogInfo
                     {
                         color = QCommand.ColRGB((uint)fog_info[1]),
-                        start_distance = (float)(fog_info[2] * 0.0254),
-                        stop_distance = (float)(fog_info[3] * 0.0254)
+                        start_distance = (float)(fog_info[2] * QCommand.INCH),
+                        stop_distance = (float)(fog_info[3] * QCommand.INCH)
                     };
                 else
                     linear_fog_info = null;
