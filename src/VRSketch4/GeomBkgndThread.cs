@@ -1060,7 +1060,7 @@ namespace VRSketch4
                                 read_data = -1;
                                 GroupDefinition.Animation.EVariable which = (GroupDefinition.Animation.EVariable)
                                     qent.ExtractInt(rawdata, 18);
-                                double multiplier = which < GroupDefinition.Animation.EVariable.ANGLE_1 ? 0.0254 : 1;
+                                double multiplier = which < GroupDefinition.Animation.EVariable.ANGLE_1 ? QCommand.INCH : 1;
                                 gdef.animation = new GroupDefinition.Animation {
                                     variable = which,
                                     current = qent.ExtractDouble(rawdata, 19) * multiplier,
