@@ -374,7 +374,7 @@ namespace VRSketch4
         public void ChangedModelScale()
         {
             float p = SceneLoader.Get<Model>().transform.localScale.y;
-            int large_sketches_visible = (int)(0.85f - Mathf.Log(p, (float)2));
+            int large_sketches_visible = (int)(0.85f - Mathf.Log(p, 2f));
             if (large_sketches_visible < 0)
                 large_sketches_visible = 0;
             else if (large_sketches_visible > large_sketches.Length - 1)
