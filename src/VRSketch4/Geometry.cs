@@ -805,8 +805,7 @@ namespace VRSketch4
 
             return (Vector3 _, Vector3 input) =>
             {
-                Vector3 ret = uv0 + uv[1] * input.x + uv[2] * input.y + uv[3] * input.z;
-                return ret;
+                return uv0 + uv[1] * input.x + uv[2] * input.y + uv[3] * input.z;
             };
         }
     }
