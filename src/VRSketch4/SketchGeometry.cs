@@ -629,13 +629,13 @@ namespace VRSketch4 {
             Vector3 v1 = (Vector3)edge.v1;
             Vector3 v2 = (Vector3)edge.v2;
             Vector3 delta = v2 - v1;
-            Vector3 delta_squared = point - v1;
-            float dp = Vector3.Dot(delta_squared, delta);
+            Vector3 point_delta = point - v1;
+            float dp = Vector3.Dot(point_delta, delta);
             if (dp <= 0)
-                return delta_squared.sqrMagnitude;
+                return point_delta.sqrMagnitude;
             if (dp >= delta.sqrMagnitude)
                 return (point - v2).sqrMagnitude;
-            return Vector3.ProjectOnPlane(delta_squared, delta).sqrMagnitude;
+            return Vector3.ProjectOnPlane(point_delta, delta).sqrMagnitude;
         }
 
         public override double ClosestVertex2(
