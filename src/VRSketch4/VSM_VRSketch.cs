@@ -7,7 +7,7 @@ namespace VRSketch4
     {
         private void Start()
         {
-            this.GetComponent<UnityEngine.UI.Text>().text = "15.1.0";
+            this.GetComponent<UnityEngine.UI.Text>().text = NetworkConn.VRSKETCH_VERSION;
         }
     }
     public class VSM_VRSketch : MonoBehaviour
