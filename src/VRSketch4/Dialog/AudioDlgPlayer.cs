@@ -238,10 +238,10 @@ namespace VRSketch4.Dialog
 
         bool PreventRecordingIfDSoundRunningToo()
         {
-            var ok = VRSketchCloud.DSoundNetwork.dsoundnetwork_active;
-            if (ok)
+            var dsound_running = VRSketchCloud.DSoundNetwork.dsoundnetwork_active;
+            if (dsound_running)
                 SceneLoader.Get<NetworkConn>().ShowMessageBox("Cannot record sound", true, "Recording while also sending your voice to connected people: this is not supported yet");
-            return ok;
+            return dsound_running;
         }
 
         public void ClickRec()
