@@ -784,8 +784,8 @@ namespace VRSketch4
                             wa = model.edit_transform_f.MultiplyVector(wa);
                         }
 
-                        wb /= wb.sqrMagnitude * 0.0254f;
-                        wa /= -(wa.sqrMagnitude * 0.0254f);
+                        wb /= wb.sqrMagnitude * (float)QCommand.INCH;
+                        wa /= -(wa.sqrMagnitude * (float)QCommand.INCH);
                         if (!CheckFinite.IsFinite(wb) || !CheckFinite.IsFinite(wa) || !CheckFinite.IsFinite(origin))
                             return null;
                         return (Vector3 _, Vector3 input) =>
