@@ -534,8 +534,7 @@ namespace VRSketch4
 
         public void SetShadowAndFogInfoFromNetwork(double[] shadow_info, double[] fog_info)
         {
-            var v = QCommand.Vec3d(shadow_info);
-            var shadow_direction = (Vector3)v;
+            var shadow_direction = (Vector3)QCommand.Vec3d(shadow_info);
             Dialog.SettingsRendering.SetupSunDirection(Quaternion.LookRotation(-shadow_direction));
 
             bool has_shadow = shadow_info.Length > 4 && shadow_info[3] == 0;
@@ -823,8 +822,7 @@ namespace VRSketch4
             public static Vector3 ComputeCameraPositionDelta(Vector3 destination_position)
             {
                 var head_transform = Baroque.GetHeadTransform();
-                var dest_pos = destination_position;
-                var cur_pos = SceneLoader.Get<Model>().transform.TransformPoint(dest_pos);
+                var cur_pos = SceneLoader.Get<Model>().transform.TransformPoint(destination_position);
 
                 var camera_pos = head_transform.position;
                 camera_pos.y = 0;
