@@ -505,8 +505,7 @@ namespace VRSketch4
                         cloud_base_url = command.names[0];
                     else
                     {
-                        var data = command.v;
-                        model.SetConfig(command.name, data, null, cloud_conn != null);
+                        model.SetConfig(command.name, command.v, null, cloud_conn != null);
                     }
                     break;
 
@@ -625,8 +624,7 @@ namespace VRSketch4
                     break;
 
                 case "load_remote_model":
-                    string url = command.name;
-                    LoadRemoteModel(url);
+                    LoadRemoteModel(command.name);
                     break;
 
                 case "model_filename":
@@ -816,8 +814,7 @@ namespace VRSketch4
 
         public static void ReportGenericNetworkError()
         {
-            var text = "Network\nError";
-            SetErrorTextOnController(text);
+            SetErrorTextOnController("Network\nError");
         }
 
         public bool ExecuteDirectOperation(object op, byte[] rawdata = null)
