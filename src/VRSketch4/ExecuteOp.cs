@@ -40,9 +40,8 @@ namespace VRSketch4 {
                 return;
             if (!SceneLoader.Get<NetworkConn>().IsConnectedForEdits()) {
                 // we can't send it!
-                string msg = "No\nEdits";
                 SceneLoader.Get<TextOnController>().SetText(
-                    TextOnController.Usage.Temporary, msg, null, 5);
+                    TextOnController.Usage.Temporary, "No\nEdits", null, 5);
                 return;
             }
 
@@ -151,9 +150,8 @@ namespace VRSketch4 {
 
         void Destroy()
         {
-            Material[] tmp = blink_mats;
             ovs_blinks.Destroy();
-            foreach (var m in tmp) {
+            foreach (var m in blink_mats) {
                 if (m)
                     Destroy(m);
             }
