@@ -14,7 +14,7 @@ namespace VRSketch4
                 return;
             initialized = true;
             SentrySdk.Init();
-            SentrySdk.AddBreadcrumb("VR Sketch 15.1.0 started, data in " + Application.persistentDataPath);
+            SentrySdk.AddBreadcrumb("VR Sketch " + NetworkConn.VRSKETCH_VERSION + " started, data in " + Application.persistentDataPath);
             Application.logMessageReceived += (condition, stack_trace, type) =>
             {
                 if (type == LogType.Error || type == LogType.Warning)
