@@ -200,7 +200,7 @@ namespace VRSketch4.DynComp {
 
                 // positions given in inches are converted to the component's length unit
                 if (anim.force_inches && (cell.name=="x" || cell.name=="y" || cell.name=="z")) {
-                    var f = 0.0254 / cell.component.lengthunit;
+                    var f = QCommand.INCH / cell.component.lengthunit;
                     value1 *= f;
                     value2 *= f;
                 }
@@ -284,7 +284,7 @@ namespace VRSketch4.DynComp {
         private DynComponent GetDynComp(GroupGeometry ggeom) {
             if (dyn_comps.TryGetValue(ggeom, out var dyncomp)) return dyncomp;
 
-            var lengthunit = 0.0254; // inches by default
+            var lengthunit = QCommand.INCH; // inches by default
             if (string.Compare(GetAttr(ggeom, "_lengthunits"), "CENTIMETERS", true) == 0)
                 lengthunit = 0.01;
 
