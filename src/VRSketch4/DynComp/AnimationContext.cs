@@ -212,9 +212,9 @@ namespace VRSketch4.DynComp {
                         double value;
                         if (a < 1) {
                             const double c = Math.PI / 2;
-                            var aa = Math.Sin((a - 1) * c) + 1;
-                            var ba = Math.Sin(a * c);
-                            var b = a + (aa - a) * k_ease_in * (1 - a) + (ba - a) * k_ease_out * a;
+                            var eased_in = Math.Sin((a - 1) * c) + 1;
+                            var eased_out = Math.Sin(a * c);
+                            var b = a + (eased_in - a) * k_ease_in * (1 - a) + (eased_out - a) * k_ease_out * a;
                             value = value1 + b * (value2 - value1);
                         } else {
                             value = value2;
