@@ -674,9 +674,9 @@ public class Teleporter : MonoBehaviour
             var t = IntersectWithFace(face_geom);
             hitInfo = default(GeomCastHit);
             hitInfo.w_point = PointIntersection(t);
-            var normal = VelocityIntersection(t);
+            var velocity = VelocityIntersection(t);
             var plane_normal = (Vector3) face_geom.GetLocalPlane().normal;
-            if (Vector3.Dot(plane_normal, normal) > 0)
+            if (Vector3.Dot(plane_normal, velocity) > 0)
                 plane_normal = -plane_normal;
             hitInfo.w_normal = plane_normal;
             hitInfo.hit_time = t;
