@@ -235,7 +235,7 @@ namespace VRSketch4
 
                 if (wait_material != null)
                 {
-                    float alpha = (float)(BaroqueUI.Timed.time - start_wait_animation);
+                    float alpha = BaroqueUI.Timed.time - start_wait_animation;
                     alpha *= 2f;    // after 1/2 second, it caps at 85% alpha
                     alpha *= alpha;
                     if (alpha > 0.85f)
