@@ -485,8 +485,8 @@ namespace VRSketch4
 		{
 			var cc = ctrl.GetAdditionalData(ref color_choices);
 			var rp = SceneLoader.Get<NetworkConn>();
-			bool not_supported = !rp.IsConnectedRemotely();
-			if(!not_supported)
+			bool supported = !rp.IsConnectedRemotely();
+			if(!supported)
 				cc.draw_straight_line = false;
 
 			string layer_name = SettingsLayers.current_notes_layer_name;
@@ -496,8 +496,8 @@ namespace VRSketch4
 			return new PopupMenuItem[] {
 				new PopupMenuItem("straight lines",
 					PopupMenuItem.CheckedIf(cc.draw_straight_line),
-					PopupMenuItem.ActionIf(not_supported, () => cc.draw_straight_line = !cc.draw_straight_line),
-					not_supported ? "Draw straight lines instead of curvy ones" : "Not supported in cloud model viewing mode"),
+					PopupMenuItem.ActionIf(supported, () => cc.draw_straight_line = !cc.draw_straight_line),
+					supported ? "Draw straight lines instead of curvy ones" : "Not supported in cloud model viewing mode"),
 				new PopupMenuItem(String.Format("layers... (currently '{0}')", layer_name), () =>
 				{
 					SceneLoader.OneShotEvent(() =>
