@@ -127,9 +127,9 @@ namespace VRSketch4
 			if(mcache == null)
 				mcache = new MaterialCache(this.baseMat, null);
 
-			MeshRenderer[] scripts = displayed.GetComponentsInChildren<MeshRenderer>();
+			MeshRenderer[] renderers = displayed.GetComponentsInChildren<MeshRenderer>();
 			Material matdef = mcache.Get(cc.color * 0.75f);
-			foreach(MeshRenderer mr in scripts) {
+			foreach(MeshRenderer mr in renderers) {
 				mr.sharedMaterial = matdef;
 				matdef = mcache.Get(cc.color);
 			}
