@@ -285,7 +285,7 @@ namespace VRSketch4
                                       : new[] { 2880, 2160, 1440, 1080, 720, 480, 360 });
 
                 lst.Add(new PopupMenuItem(video ? "video" : "photo", PopupMenuItem.ECheckbox.Centered, null));
-                lst.Add(new PopupMenuItem(nlines.Select(nline => sx(nline == qual.height, $"{nline}p"))
+                lst.Add(new PopupMenuItem(nlines.Select(nline => CheckmarkIf(nline == qual.height, $"{nline}p"))
                                                 .ToArray(), idx => StoreImageResolutionSettings(video, qual.WithHeight(nlines[idx])),
                                           label + "height (line count)"));
                 if (!video)
@@ -296,19 +296,19 @@ namespace VRSketch4
                 }
 
                 int[] framerates = new[] { 1, 4, 10, 24, 30, 40 };
-                lst.Add(new PopupMenuItem(framerates.Select(nrate => sx(qual.framerate == nrate, nrate + " FPS"))
+                lst.Add(new PopupMenuItem(framerates.Select(nrate => CheckmarkIf(qual.framerate == nrate, nrate + " FPS"))
                                                     .ToArray(), idx => { var v = framerates[idx]; StoreImageResolutionSettings(video, qual.WithHeight(qual.height, v)); },
                                           label + "frames per second"));
 
-                lst.Add(new PopupMenuItem(new[] { sx(qual.compression_level == 1, "best speed"),
-                                                  sx(qual.compression_level == 2, "best compression") },
+                lst.Add(new PopupMenuItem(new[] { CheckmarkIf(qual.compression_level == 1, "best speed"),
+                                                  CheckmarkIf(qual.compression_level == 2, "best compression") },
                                             idx => { var v = idx + 1; StoreImageResolutionSettings(video, qual.WithHeight(qual.height, 0, v)); },
                                           label + "size of the created file.\nShould not affect quality; 'best speed' makes\nlarger files but is needed if you pick a\nhigh resolution and/or high FPS."));
             }
             VRSketch4.Dialog.PopupMenu.ShowPopup(controller, lst, 0);
         }
 
-        internal static string sx(bool sel, string text)
+        internal static string CheckmarkIf(bool sel, string text)
         {
             if (sel)
                 text = "✓" + text;
