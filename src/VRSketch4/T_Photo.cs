@@ -314,7 +314,7 @@ namespace VRSketch4
                 text = "✓" + text;
             return text;
         }
-        internal static PopupMenuItem sy(string description, Mode mask, Mode expected_mode, string hint, bool enabled)
+        internal static PopupMenuItem ModeMenuItem(string description, Mode mask, Mode expected_mode, string hint, bool enabled)
         {
             UnityEngine.Events.UnityAction a = null;
             if (enabled)
@@ -332,17 +332,17 @@ namespace VRSketch4
 
             var lst = new List<PopupMenuItem>();
             bool enabled = PhotoImageFrame.video_recording == null;
-            lst.Add(sy("handheld", Mode.Fixed | Mode.WorldSpace, 0,
+            lst.Add(ModeMenuItem("handheld", Mode.Fixed | Mode.WorldSpace, 0,
                 "Camera is held in your hand", true));
-            lst.Add(sy("on headset", Mode.Fixed | Mode.WorldSpace, Mode.WorldSpace,
+            lst.Add(ModeMenuItem("on headset", Mode.Fixed | Mode.WorldSpace, Mode.WorldSpace,
                 "Camera is fixed on your headset", true));
-            lst.Add(sy("fixed in model", Mode.Fixed | Mode.WorldSpace, Mode.Fixed,
+            lst.Add(ModeMenuItem("fixed in model", Mode.Fixed | Mode.WorldSpace, Mode.Fixed,
                 "Camera is fixed in the model\n(if you teleport away, it will remain behind)", true));
-            lst.Add(sy("fixed in player space", Mode.Fixed | Mode.WorldSpace, Mode.Fixed | Mode.WorldSpace,
+            lst.Add(ModeMenuItem("fixed in player space", Mode.Fixed | Mode.WorldSpace, Mode.Fixed | Mode.WorldSpace,
                 "Camera is at a fixed real world position", true));
             lst.Add(PopupMenuItem.separator);
-            lst.Add(sy("photo", Mode.Video, 0, null, enabled));
-            lst.Add(sy("video", Mode.Video, Mode.Video, null, enabled));
+            lst.Add(ModeMenuItem("photo", Mode.Video, 0, null, enabled));
+            lst.Add(ModeMenuItem("video", Mode.Video, Mode.Video, null, enabled));
             lst.Add(new PopupMenuItem("quality settings    ▶", enabled ? () => { ConfigureResolutionSettings(ctrl); } : (UnityEngine.Events.UnityAction)null));
             return lst;
         }
