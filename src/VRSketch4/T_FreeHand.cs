@@ -158,7 +158,7 @@ namespace VRSketch4
             apply_freehand = KApplyGeometry.Prebuild("Freehand curve", GetToolPrefab());
         }
 
-        string sk(int num, string text)
+        string SnapOptionText(int num, string text)
         {
             if (num == snap_to_plane)
                 text = "✓" + text;
@@ -170,7 +170,7 @@ namespace VRSketch4
             return new[] {
                 new PopupMenuItem("snap to plane", PopupMenuItem.ECheckbox.Centered),
                 new PopupMenuItem(
-                    new[] { sk(0, "off"), sk(1, "face"), sk(2, "XY"), sk(3, "XZ"), sk(4, "YZ") },
+                    new[] { SnapOptionText(0, "off"), SnapOptionText(1, "face"), SnapOptionText(2, "XY"), SnapOptionText(3, "XZ"), SnapOptionText(4, "YZ") },
                     index => snap_to_plane = index,
                     "Force drawn line to be inside a plane"),
             };
