@@ -2024,7 +2024,7 @@ namespace VRSketch4
                             MeshFilter mesh_prefab,
                             int total_size_limit, bool hide, bool force_hide)
         {
-            var parent = (GameObject)null;
+            GameObject parent = null;
             try
             {
                 int total_size = total_size_limit;
